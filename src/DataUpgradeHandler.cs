@@ -1,0 +1,690 @@
+namespace BrilaLix.Installer
+{
+	using BrilaLix.Common;
+	using Newtonsoft.Json;
+	using Newtonsoft.Json.Linq;
+	using System;
+	using System.Collections.Generic;
+	using System.Diagnostics;
+	using System.Globalization;
+	using System.IO;
+	using System.Text;
+	using System.Xml.Serialization;
+
+	/// <summary>
+	/// Moves engine, client and user data from the existing install into the new one during an
+	/// upgrade. Old and new engine roots are kept in static fields, so HandleEngineDataUpgrade must
+	/// run before any of the restore steps that read them.
+	/// </summary>
+	public class DataUpgradeHandler
+	{
+		private static string sOldDataDir;
+
+		private static string sNewDataDir;
+
+        internal static string sPlusDeviceDLLPath = Path.Combine(InstallerProperties.PFDir, "HD-Plus-Devices.dll");
+
+        private static string sAndroidBstkFileName = "{0}.bstk";
+
+        private static string sAndroidBstkPrevFileName = "{0}.bstk-prev";
+
+		private const string sImageNameToReplace = "Nougat32";
+
+		public static int HandleClientDataUpgrade(string srcDir)
+		{
+			Logger.Info("HandleClientDataUpgrade start");
+			try
+			{
+				// Promo and Helper are restored in separate try blocks, so a failure in one does
+				// not stop the other.
+				string text = Path.Combine(InstallerProperties.PDDirNew, "Client");
+				if (!string.IsNullOrEmpty(srcDir) && Directory.Exists(srcDir))
+				{
+					string text2 = Path.Combine(srcDir, "Promo");
+					string text3 = Path.Combine(text, "Promo");
+					if (!CommonInstallUtils.CreateHardLinkForDirectory(text2, text3))
+					{
+						InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_CREATE_HARDLINK;
+						Logger.Warning("Could not create hardlink for {0}", text2);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_RESTORE_CLIENT_DATA;
+				Logger.Warning("Exception in restoring client data. Ex: " + ex.ToString());
+			}
+			try
+			{
+				string text4 = Path.Combine(InstallerProperties.PDDirNew, "Client");
+				if (!string.IsNullOrEmpty(srcDir) && Directory.Exists(srcDir))
+				{
+					string text5 = Path.Combine(srcDir, "Helper");
+					string text6 = Path.Combine(text4, "Helper");
+					if (Directory.Exists(text5))
+					{
+						if (!CommonInstallUtils.CreateHardLinkForDirectory(text5, text6))
+						{
+							InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_CREATE_HARDLINK;
+							Logger.Warning("Could not create hardlink for {0}", text5);
+						}
+					}
+				}
+			}
+			catch (Exception ex2)
+			{
+				InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_RESTORE_HELPER_DATA;
+				Logger.Warning("Exception in restoring helper data. Ex: " + ex2.ToString());
+			}
+			Logger.Info("HandleClientDataUpgrade end");
+			// This always returns 0; failures show up only as InstallerStats flags and log lines.
+			return 0;
+		}
+
+		public static int HandleEngineDataUpgrade()
+		{
+			Logger.Info("HandleEngineDataUpgrade start for non-image based");
+			DataUpgradeHandler.sOldDataDir = Path.Combine(InstallerProperties.PDDirExisting, "Engine");
+			// In the special case, old engine data sits directly in PDDirExisting instead of in an
+			// "Engine" subfolder.
+			if (InstallerProperties.IsSpecialHandlingForDataDir)
+			{
+				DataUpgradeHandler.sOldDataDir = InstallerProperties.PDDirExisting;
+			}
+			DataUpgradeHandler.sNewDataDir = Path.Combine(InstallerProperties.PDDirNew, "Engine");
+			if (string.IsNullOrEmpty(DataUpgradeHandler.sOldDataDir))
+			{
+				return -44;
+			}
+			// User data and logs are restored only after the Android data succeeds; on failure
+			// both are skipped.
+			int num = DataUpgradeHandler.RestoreOldAndroidData();
+			if (0 != num)
+			{
+				return -46;
+			}
+			DataUpgradeHandler.RestoreOldUserData();
+			DataUpgradeHandler.RestoreOldLogs();
+			return 0;
+		}
+
+		internal static void RestoreOldUserData()
+		{
+			string srcUserDataPath = Path.Combine(DataUpgradeHandler.sOldDataDir, "UserData");
+			string destUserDataPath = Path.Combine(DataUpgradeHandler.sNewDataDir, "UserData");
+			DataUpgradeHandler.RestoreOldUserData(srcUserDataPath, destUserDataPath);
+		}
+
+		internal static void RestoreOldUserData(string srcUserDataPath, string destUserDataPath)
+		{
+			try
+			{
+				string sourceDir = Path.Combine(srcUserDataPath, "SharedFolder");
+				string destDir = Path.Combine(destUserDataPath, "SharedFolder");
+				Utils.CopyRecursive(sourceDir, destDir, true);
+				string text = Path.Combine(srcUserDataPath, "InputMapper");
+				string text2 = Path.Combine(destUserDataPath, "InputMapper");
+				// If the InputMapper folder is missing, this throws, skips the remaining steps and
+				// only sets the failure flag.
+				string[] files = Directory.GetFiles(text);
+				foreach (string text3 in files)
+				{
+					try
+					{
+						if (Path.GetExtension(text3) == ".cfg")
+						{
+							// Overwrite is off, so a .cfg already in the new install is kept. A
+							// failure on one file is ignored and the loop moves on.
+							File.Copy(text3, Path.Combine(text2, Path.GetFileName(text3)), false);
+						}
+					}
+					catch
+					{
+					}
+				}
+				// User key mapping files are carried over only when the old mappings are to be
+				// kept.
+				if (InstallerProperties.KeepOldKeyMappings)
+				{
+					string sourceDir2 = Path.Combine(srcUserDataPath, "InputMapper\\UserFiles");
+					string destDir2 = Path.Combine(destUserDataPath, "InputMapper\\UserFiles");
+					Utils.CopyRecursive(sourceDir2, destDir2, true);
+				}
+				string path = Path.Combine(srcUserDataPath, "InputMapper\\UserScripts");
+				if (Directory.Exists(path))
+				{
+					string destDir3 = Path.Combine(destUserDataPath, "InputMapper\\UserScripts");
+					Utils.CopyRecursive(path, destDir3, true);
+				}
+			}
+			catch (Exception ex)
+			{
+				InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_RESTORE_GADGET_DATA;
+				Logger.Warning(ex.ToString());
+			}
+		}
+
+		private static void RestoreOldLogs()
+		{
+			string oldLogsDir = InstallerProperties.OldLogsDir;
+			string text = Path.Combine(InstallerProperties.PDDirNew, "Logs");
+			string version = CommonInstallUtils.GetVersion(InstallerProperties.RegistryBasePath);
+			CommonInstallUtils.RestoreOldLogs(oldLogsDir, text, version);
+		}
+
+		public static void HandleCefCacheDataUpgrade()
+		{
+			try
+			{
+				Logger.Info("Restoring old cef cache data");
+				string sourceDir = Path.Combine(InstallerProperties.PDDirExisting, "CefData\\Cache");
+				string destDir = Path.Combine(InstallerProperties.PDDirNew, "CefData\\Cache");
+				if (Directory.Exists(sourceDir))
+				{
+					Utils.CopyRecursive(sourceDir, destDir, true);
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Exception in copying cef cache data during upgrade " + ex.ToString());
+			}
+		}
+
+		public static void HandleBTVInUpgrade()
+		{
+			try
+			{
+				Logger.Info("HandleOBSInUpgrade start");
+				string sourceDir = Path.Combine(InstallerProperties.PDDirExisting, "BTV");
+				string destDir = Path.Combine(InstallerProperties.PDDirNew, "BTV");
+				if (Directory.Exists(sourceDir))
+				{
+					Utils.CopyRecursive(sourceDir, destDir, true);
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Exception in copying btv data during upgrade " + ex.ToString());
+			}
+		}
+
+		private static int RestoreOldAndroidData()
+		{
+			Logger.Info("In RestoreOldAndroidData");
+			App.LogInstallerProperties();
+			Logger.Info("Value of sOldDataDir :" + DataUpgradeHandler.sOldDataDir);
+			try
+			{
+				if (!DataUpgradeHandler.CopyVBoxManagerFile(DataUpgradeHandler.sOldDataDir, DataUpgradeHandler.sNewDataDir))
+				{
+					return -41;
+				}
+				string[] directories = Directory.GetDirectories(DataUpgradeHandler.sOldDataDir);
+				string[] array = directories;
+				foreach (string text in array)
+				{
+					Logger.Info("Path in engine folder list :{0}", text);
+					DirectoryInfo directoryInfo = new DirectoryInfo(text);
+					string text2 = directoryInfo.Name;
+					if (!text2.StartsWith("Android"))
+					{
+						continue;
+					}
+					string text3 = Path.Combine(DataUpgradeHandler.sOldDataDir, text2);
+					// The prebundled VDI uid is always read from the base "Android" instance's
+					// bstk, not from the current instance. So every instance has that same uid
+					// removed.
+					string bstkFile = Path.Combine(Path.Combine(DataUpgradeHandler.sOldDataDir, "Android"), string.Format(DataUpgradeHandler.sAndroidBstkFileName, "Android"));
+					string prebundledVdiUid = CommonInstallUtils.GetPrebundledVdiUid(bstkFile);
+					// The new instance folder comes from substitution: "Android" becomes
+					// "Nougat32" and "Android_2" becomes "Nougat32_2".
+					string prebundledVdiUid2 = text2.Replace("Android", "Nougat32");
+					string text4 = Path.Combine(DataUpgradeHandler.sNewDataDir, prebundledVdiUid2);
+					DataUpgradeHandler.RestoreAndroidInstances(text3, text4, text2, prebundledVdiUid2, prebundledVdiUid);
+				}
+				string path = Path.Combine(DataUpgradeHandler.sNewDataDir, "Nougat32");
+				string filePath = Path.Combine(path, "Android.bstk.in");
+				// The namespace fix is applied to the new base instance's Android.bstk.in
+				// template.
+				Utils.ReplaceOldVirtualBoxNamespaceWithNew(filePath);
+				return 0;
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Got exception when handling upgrade ex:{0}", ex.ToString());
+				if (CommonInstallUtils.IsDiskFull(ex))
+				{
+					// For a full disk, the free space of the new data drive is logged before
+					// returning -14.
+					DriveInfo driveInfo = new DriveInfo(InstallerProperties.PDDirNew);
+					long availableFreeSpace = driveInfo.AvailableFreeSpace;
+					Logger.Info("SpaceAvailable is {0} in path {1}", availableFreeSpace, InstallerProperties.PDDirNew);
+					return -14;
+				}
+				return -46;
+			}
+		}
+
+		private static void RestoreGadgetData(string srcUserDataPath, string destUserDataPath)
+		{
+			try
+			{
+				string sourceDir = Path.Combine(srcUserDataPath, "Gadget");
+				string destGadgetDataDir = Path.Combine(destUserDataPath, "Gadget");
+				bool flag = DataUpgradeHandler.RestoreGadgetDirFiles(sourceDir, destGadgetDataDir);
+				if (!flag)
+				{
+					InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_RESTORE_APP_JSON;
+					Logger.Warning("RestoreAppsJsonFiles returns false");
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Some error occured in copying gadget data err: " + ex.ToString());
+				throw;
+			}
+		}
+
+		private static void HandlingForMacroScriptFiles(string oldUserScriptsFolder)
+		{
+			try
+			{
+				string[] files = Directory.GetFiles(RegistryStrings.MacroRecordingsFolderPath);
+				foreach (string text in files)
+				{
+					MacroRecording macroRecording = JsonConvert.DeserializeObject<MacroRecording>(File.ReadAllText(text), Utils.GetSerializerSettings());
+					// The Name is compared with the file name ignoring case and surrounding
+					// spaces. If they differ, the file name becomes the Name.
+					if (macroRecording != null && macroRecording.Name != null && !macroRecording.Name.Trim().ToLower().Equals(Path.GetFileNameWithoutExtension(text).Trim()
+						.ToLower()))
+					{
+						macroRecording.Name = Path.GetFileNameWithoutExtension(text);
+						JsonSerializerSettings jsonSerializerSettings = Utils.GetSerializerSettings();
+						jsonSerializerSettings.Formatting = Formatting.Indented;
+						string value = JsonConvert.SerializeObject(macroRecording, jsonSerializerSettings);
+						// GetFiles returns rooted paths, so Path.Combine returns text itself and
+						// the same file is overwritten.
+						File.WriteAllText(Path.Combine(RegistryStrings.MacroRecordingsFolderPath, text), value);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Exception in upgrade handling for macro script: " + ex.ToString());
+			}
+		}
+
+		private static void HandlingForUserCfgfiles(string oldUserFilesDir, string newUserFilesDir)
+		{
+			string[] files = Directory.GetFiles(oldUserFilesDir);
+			bool flag = DataUpgradeHandler.CheckIfConfigConversionRequired();
+			try
+			{
+				string[] array = files;
+				foreach (string text in array)
+				{
+					FileInfo fileInfo = new FileInfo(text);
+					string path = Path.Combine(newUserFilesDir, fileInfo.Name);
+					// Every file is parsed even when it is only converted. One unparsable file
+					// throws, ends the loop for the rest, and is only logged below.
+					JObject jObject = JObject.Parse(File.ReadAllText(fileInfo.FullName));
+					if (flag)
+					{
+						// Installs older than the version threshold are converted straight to
+						// version "17". If the conversion fails, the raw file is copied instead.
+						if (!ConfigConverter.Convert(text, Path.Combine(newUserFilesDir, fileInfo.Name), "17", false, true))
+						{
+							Logger.Warning("Could not convert file {0}. Copy file to destination folder", fileInfo.Name);
+							File.Copy(text, path, true);
+						}
+						continue;
+					}
+					int? configVersion = ConfigConverter.GetConfigVersion(jObject);
+					int num = 16;
+					// Rewriting happens only when the version is known, below 16, and an images
+					// array is present. Anything else, including a file with no version, is copied
+					// unchanged.
+					if (configVersion.GetValueOrDefault() < num && configVersion.HasValue && Utils.CheckIfImagesArrayPresentInCfg(jObject))
+					{
+						JObject jObject2 = jObject;
+						foreach (JToken item in jObject["ControlSchemes"])
+						{
+							JObject jObject3 = (JObject)item;
+							jObject3["Images"] = ConfigConverter.ConvertImagesArrayForPV16(jObject3);
+						}
+						// The comment keeps the previous parser version, for example "Generated
+						// automatically from ver 14".
+						jObject2["MetaData"]["Comment"] = string.Format(CultureInfo.InvariantCulture, "Generated automatically from ver {0}", (int)jObject2["MetaData"]["ParserVersion"]);
+						jObject2["MetaData"]["ParserVersion"] = 16;
+						if (jObject2 != null)
+						{
+							File.WriteAllText(path, jObject2.ToString());
+						}
+					}
+					else
+					{
+						File.Copy(text, path, true);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Info("Error in upgrading UserFiles" + ex.ToString());
+			}
+			// The merge step runs even when the loop above failed, and blocks until the process
+			// exits.
+			Process process = new Process();
+			process.StartInfo.FileName = Path.Combine(InstallerProperties.PFDirNew, "Brilalix.exe");
+			string newPDPath = InstallerProperties.PDDirNew ?? string.Empty;
+			// A trailing backslash is doubled so it cannot escape the closing quote: "C:\PD\" is
+			// passed as "C:\PD\\".
+			string arguments = "--mergeCfg --newPDPath \"" + newPDPath + (newPDPath.EndsWith("\\") ? "\\" : string.Empty) + "\"";
+			if (flag)
+			{
+				arguments += " --isUpgradeFromImap13";
+			}
+			process.StartInfo.Arguments = arguments;
+			process.Start();
+			process.WaitForExit();
+		}
+
+		private static bool CheckIfConfigConversionRequired()
+		{
+			Version other = new Version("4.140.00.0000");
+			Version version = new Version(InstallerProperties.OldVersion);
+			// The Version constructor throws if OldVersion cannot be parsed. The comparison is
+			// numeric, so "4.140.00.0000" means 4.140.0.0.
+			return version < other;
+		}
+
+		private static bool RestoreGadgetDirFiles(string sourceDir, string destGadgetDataDir)
+		{
+			DirectoryInfo directoryInfo = new DirectoryInfo(sourceDir);
+			FileInfo[] files = directoryInfo.GetFiles();
+			foreach (FileInfo fileInfo in files)
+			{
+				try
+				{
+					Logger.Info(fileInfo.FullName + " " + DateTime.Now.ToString());
+					string name = fileInfo.Name;
+					string fullName = fileInfo.FullName;
+					// App list files starting with "apps_android" and "systemApps.json" are never
+					// copied.
+					if (name.ToLower().StartsWith("apps_android") || name.Equals("systemApps.json"))
+					{
+						continue;
+					}
+					fileInfo.CopyTo(Path.Combine(destGadgetDataDir, name), true);
+				}
+				catch (Exception ex)
+				{
+					Logger.Error("Error while copying Gadget files :{0} {1}", fileInfo.Name, ex.ToString());
+				}
+			}
+			// This always returns true; a file that fails to copy is only logged.
+			return true;
+		}
+
+		private static bool CopyVBoxManagerFile(string backupDataDir, string dataDir)
+		{
+			Logger.Info("In CopyVBoxManagerFile");
+			string text = Path.Combine(dataDir, "Manager\\BstkGlobal.xml");
+			string text2 = Path.Combine(backupDataDir, "Manager\\BstkGlobal.xml");
+			// Without the old BstkGlobal.xml, nothing is restored and the caller gets -41.
+			if (!File.Exists(text2))
+			{
+				return false;
+			}
+			File.Copy(text2, text, true);
+			if (InstallerProperties.IsSpecialHandlingForDataDir)
+			{
+				Logger.Info("Copying BstkGlobal.xml file from {0} to {1}", text2, text);
+				VirtualBox vBoxManagerSerializedObject = DataUpgradeHandler.GetVBoxManagerSerializedObject(text);
+				// Entries are renamed by index: 0 becomes "Android", 1 becomes "Android_1", and so
+				// on. The registry order must match the instance folder numbering. Paths are built
+				// under PDDir\Engine.
+				for (int i = 0; i < vBoxManagerSerializedObject.Global.MachineRegistry.MachineEntry.Count; i++)
+				{
+					string text3 = "Android";
+					if (i != 0)
+					{
+						text3 = $"{text3}_{i}";
+					}
+					MachineEntry machineEntry = vBoxManagerSerializedObject.Global.MachineRegistry.MachineEntry[i];
+					string engineDir = Path.Combine(InstallerProperties.PDDir, "Engine");
+					machineEntry.Src = Path.Combine(engineDir, $"{text3}\\{text3}.bstk");
+				}
+				DataUpgradeHandler.WriteToVMManagerFile(text, vBoxManagerSerializedObject);
+				return true;
+			}
+			// Outside the special data-dir case, the only change is the textual rename to
+			// "Nougat32".
+			DataUpgradeHandler.FixPathInVmFiles(text);
+			return true;
+		}
+
+		private static void CopyDataAndSdCard(string backupDataDir, string newDataDir, string vm)
+		{
+			string path = Path.Combine(newDataDir, vm);
+			string path2 = Path.Combine(backupDataDir, vm);
+			string[] files = Directory.GetFiles(path2);
+			foreach (string text in files)
+			{
+				string fileName = Path.GetFileName(text);
+				if (!(fileName == "SDCard.vdi") && !(fileName == "Data.vdi"))
+				{
+					continue;
+				}
+				if (File.Exists(Path.Combine(path, fileName)))
+				{
+					File.Delete(Path.Combine(path, fileName));
+				}
+				if (!CommonInstallUtils.CreateHardLinkForFile(text, Path.Combine(path, Path.GetFileName(text))))
+				{
+					throw new Exception("Failed to create hard link for " + text);
+				}
+			}
+		}
+
+		private static void RestoreAndroidInstances(string srcPath, string destPath, string oldVmName, string newVmName, string prebundledVdiUid)
+		{
+			Logger.Info("In Restore Android instances restoring vm:{0} src:{1} to dest:{2}", oldVmName, srcPath, destPath);
+            // The base "Android" destination folder is not created here; it has to exist already
+            // in the new install. Only the other instances get a new folder.
+            if (!Directory.Exists(destPath) && oldVmName != "Android")
+			{
+				Directory.CreateDirectory(destPath);
+			}
+			string[] files = Directory.GetFiles(srcPath);
+			foreach (string text in files)
+			{
+				string fileName = Path.GetFileName(text);
+				if (fileName == string.Format(DataUpgradeHandler.sAndroidBstkFileName, oldVmName))
+				{
+					DataUpgradeHandler.HandleAndroidBSTKFile(srcPath, destPath, fileName, oldVmName, prebundledVdiUid);
+					continue;
+				}
+				// A .bstk-prev file stands in for the config only when the instance has no .bstk
+				// of its own.
+				if (fileName == string.Format(DataUpgradeHandler.sAndroidBstkPrevFileName, oldVmName) && !File.Exists(Path.Combine(srcPath, string.Format(DataUpgradeHandler.sAndroidBstkFileName, oldVmName))))
+				{
+					DataUpgradeHandler.HandleAndroidBSTKFile(srcPath, destPath, fileName, oldVmName, prebundledVdiUid);
+					continue;
+				}
+				// These images and templates are left out, so the new install's own copies are
+				// used. Only the user's remaining disks and files are linked across.
+				if (fileName == "fastboot.vdi" || fileName == "Root.vdi" || fileName == "Prebundled.vdi" || fileName == "Android.bstk-prev" || fileName == "Android.bstk.in" || fileName.Contains("Root_", System.StringComparison.InvariantCultureIgnoreCase))
+				{
+					continue;
+				}
+				string text2 = Path.Combine(destPath, fileName);
+				// An existing file at the destination is removed first so the link can take its
+				// name.
+				if (File.Exists(text2))
+				{
+					File.Delete(text2);
+				}
+				if (!CommonInstallUtils.CreateHardLinkForFile(text, Path.Combine(destPath, Path.GetFileName(text))))
+				{
+					// Throwing here aborts the whole Android restore. RestoreOldAndroidData then
+					// returns -14 when the disk is full and -46 otherwise.
+					throw new Exception("Failed to create hard link for " + text);
+				}
+			}
+		}
+
+		private static void HandleAndroidBSTKFile(string srcFolder, string destFolder, string fileName, string oldVmName, string prebundledVdiUid)
+		{
+			string sourceFileName = Path.Combine(srcFolder, fileName);
+			string text = fileName.Replace("Android", "Nougat32");
+			string oldVmName2 = oldVmName.Replace("Android", "Nougat32");
+			string destFileName = Path.Combine(destFolder, text);
+			try
+			{
+				File.Copy(sourceFileName, destFileName, true);
+				Utils.ReplaceOldVirtualBoxNamespaceWithNew(destFileName);
+				VBoxConfigFileHandler vBoxConfigFileHandler = new VBoxConfigFileHandler(sourceFileName, destFileName, oldVmName);
+				vBoxConfigFileHandler.FixVmName(oldVmName2);
+				vBoxConfigFileHandler.ModifyPathInAndroidBstkForNewInstallDir(DataUpgradeHandler.sPlusDeviceDLLPath, InstallerProperties.PDDir);
+				vBoxConfigFileHandler.FixRootVdiEntry();
+				if (!string.IsNullOrEmpty(prebundledVdiUid))
+				{
+					Logger.Info("Prebundled.vdi present with uid: " + prebundledVdiUid);
+					vBoxConfigFileHandler.RemovePrebundleVdiFromBstk(prebundledVdiUid);
+				}
+				vBoxConfigFileHandler.AddExtraDataItemTSCOffSet();
+				DataUpgradeHandler.FixPathInVmFiles(destFileName);
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("An error occured while fixing Android.bstk");
+				Logger.Error(ex.ToString());
+				throw new Exception("Failed to fix paths in " + destFileName);
+			}
+		}
+
+		private static void FixPathInVmFiles(string filePath)
+		{
+			string text = File.ReadAllText(filePath);
+			// This is a plain text replace of every "Android" in the file, covering VM names,
+			// folder names and paths. For example "Engine\Android_1\Android_1.bstk" becomes
+			// "Engine\Nougat32_1\Nougat32_1.bstk". It runs after the structured fixes, so it also
+			// rewrites whatever they wrote.
+			text = text.Replace("Android", "Nougat32");
+			File.WriteAllText(filePath, text);
+		}
+
+		private static void RemoveAllFiles(string path)
+		{
+			if (!Directory.Exists(path))
+			{
+				return;
+			}
+			string[] files = Directory.GetFiles(path);
+			foreach (string path2 in files)
+			{
+				File.Delete(path2);
+			}
+			// Directory.Delete without recursion needs the folder to be empty, so only folders
+			// with no subfolders can be removed.
+			Directory.Delete(path);
+		}
+
+		private static void SaveFileInUnicode(string filePath)
+		{
+			string s = File.ReadAllText(filePath);
+			using (StreamWriter streamWriter = new StreamWriter(filePath, false, Encoding.Unicode))
+			{
+				streamWriter.Write(s);
+				streamWriter.Flush();
+				streamWriter.Close();
+			}
+		}
+
+		public static VirtualBox GetVirtualBoxSerialisedObejct(string filePath)
+		{
+			try
+			{
+				// The file is rewritten as UTF-16 before the namespace replace and
+				// deserialization. If that rewrite fails, it is logged and parsing goes ahead
+				// anyway.
+				DataUpgradeHandler.SaveFileInUnicode(filePath);
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Failed to save file in unicode encoding... Err : " + ex.ToString());
+			}
+			Utils.ReplaceOldVirtualBoxNamespaceWithNew(filePath);
+			FileStream fileStream = File.OpenRead(filePath);
+			VirtualBox result = null;
+			try
+			{
+				XmlSerializer xmlSerializer = new XmlSerializer(typeof(VirtualBox));
+				result = (VirtualBox)xmlSerializer.Deserialize(fileStream);
+			}
+			catch (Exception ex2)
+			{
+				Logger.Error("An error occured while deserializing: " + ex2.Message);
+			}
+			finally
+			{
+				fileStream.Close();
+			}
+			// This returns null when deserialization fails, so callers must check for it.
+			return result;
+		}
+
+		public static VirtualBox GetVBoxManagerSerializedObject(string filePath)
+		{
+			try
+			{
+				DataUpgradeHandler.SaveFileInUnicode(filePath);
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Failed to save file in unicode encoding... Err : " + ex.ToString());
+			}
+			Utils.ReplaceOldVirtualBoxNamespaceWithNew(filePath);
+			FileStream fileStream = File.OpenRead(filePath);
+			XmlSerializer xmlSerializer = new XmlSerializer(typeof(VirtualBox));
+			// Unlike GetVirtualBoxSerialisedObejct, a deserialization error is not caught here and
+			// reaches the caller.
+			VirtualBox result = (VirtualBox)xmlSerializer.Deserialize(fileStream);
+			fileStream.Close();
+			return result;
+		}
+
+		public static void WriteStreamToFile(string newAndroidBstkFile, VirtualBox vBoxConfigNew)
+		{
+			StringWriter stringWriter = new StringWriter();
+			XmlSerializer xmlSerializer = new XmlSerializer(vBoxConfigNew.GetType());
+			xmlSerializer.Serialize(stringWriter, vBoxConfigNew);
+			// The old file is deleted, then the serialized XML is written as UTF-16.
+			if (File.Exists(newAndroidBstkFile))
+			{
+				File.Delete(newAndroidBstkFile);
+			}
+			using (StreamWriter streamWriter = new StreamWriter(newAndroidBstkFile, false, Encoding.Unicode))
+			{
+				streamWriter.Write(stringWriter.ToString());
+				streamWriter.Flush();
+			}
+		}
+
+		private static void WriteToVMManagerFile(string newBstkGlobalFile, VirtualBox vmManagerXmlConfig)
+		{
+			StringWriter stringWriter = new StringWriter();
+			XmlSerializer xmlSerializer = new XmlSerializer(vmManagerXmlConfig.GetType());
+			xmlSerializer.Serialize(stringWriter, vmManagerXmlConfig);
+			if (File.Exists(newBstkGlobalFile))
+			{
+				File.Delete(newBstkGlobalFile);
+			}
+			using (StreamWriter streamWriter = new StreamWriter(newBstkGlobalFile, false, Encoding.Unicode))
+			{
+				streamWriter.Write(stringWriter.ToString());
+				streamWriter.Flush();
+			}
+		}
+	}
+}
