@@ -18,13 +18,13 @@ namespace BrilaLix.Installer
 
             InitializeComponent();
             Loaded += AcceptInstallUserControl_Loaded;
-            Run r1 = new Run(Globalization.GetLocalizedString("STRING_TERMS_OF_USE"));
+            Run r1 = new Run(LocaleStrings.GetLocalizedString("STRING_TERMS_OF_USE"));
             Hyperlink h1 = new Hyperlink(r1) { NavigateUri = new Uri("http://www.example/terms-and-privacy.html") };
             h1.RequestNavigate += (sender, e) => Process.Start(e.Uri.ToString());
             BrilaLixUIBinding.BindColor(h1, Hyperlink.ForegroundProperty, "InstallerWindowMouseOverTextForeground");
 
             mAgreeLabel.Inlines.Clear();
-            mAgreeLabel.Inlines.Add(new Run(Globalization.GetLocalizedString("STRING_AGREE_LICENSE")));
+            mAgreeLabel.Inlines.Add(new Run(LocaleStrings.GetLocalizedString("STRING_AGREE_LICENSE")));
             mAgreeLabel.Inlines.Add(new Run(" "));
             mAgreeLabel.Inlines.Add(h1);
         }

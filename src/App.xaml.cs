@@ -288,7 +288,7 @@ namespace BrilaLix.Installer
         {
             // Upgrade keeps the registered folders; trailing backslashes are trimmed so the ".new"
             // and ".old" suffixes attach to the folder name, e.g. "C:\X\" becomes "C:\X.new".
-            InstallerProperties.PFDirExisting = RegistryStrings.InstallDir.TrimEnd(new[] { '\\' });
+            InstallerProperties.PFDirExisting = RegistryManager.Instance.InstallDir.TrimEnd(new[] { '\\' });
             InstallerProperties.PDDirExisting = RegistryManager.Instance.UserDefinedDir.TrimEnd(new[] { '\\' });
 
             InstallerProperties.PDDir = InstallerProperties.PDDirExisting;

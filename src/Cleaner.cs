@@ -128,7 +128,7 @@ namespace BrilaLix.Installer
                 NewWindow.TitleTextBlock.Text = LocaleStrings.GetLocalizedString("STRING_INSTALLATION_ERROR");
                 NewWindow.BodyTextBlock.Text = bodyText;
                 NewWindow.AddButton(ButtonColors.Green, LocaleStrings.GetLocalizedString("STRING_UPGRADE_FROM_BS1_CLEAN_OK"), new EventHandler(ContinueCleaningHandler));
-                NewWindow.AddButton(ButtonColors.Gray, LocaleStrings.GetLocalizedString("STRING_UPGRADE_FROM_BS1_CLEAN_CANCEL"), new EventHandler(CleanCancelledHandler));
+                NewWindow.AddButton(ButtonColors.Grey, LocaleStrings.GetLocalizedString("STRING_UPGRADE_FROM_BS1_CLEAN_CANCEL"), new EventHandler(CleanCancelledHandler));
                 NewWindow.CloseButtonHandle(new EventHandler(CleanCancelledHandler), null);
                 NewWindow.Owner = ParentWindow;
                 NewWindow.ShowDialog();
@@ -179,7 +179,7 @@ namespace BrilaLix.Installer
                     {
                         string toDir = Path.Combine(extractFile, "Logs");
                         Directory.CreateDirectory(toDir);
-                        InstallerUtils.CopyFiles(logsDir, toDir);
+                        Utils.CopyRecursive(logsDir, toDir, true);
                     }
                     catch (Exception e)
                     {
@@ -195,7 +195,7 @@ namespace BrilaLix.Installer
                     {
                         string toDir = Path.Combine(extractFile, "InstallerLogs");
                         Directory.CreateDirectory(toDir);
-                        InstallerUtils.CopyFiles(instLogsDir, toDir);
+                        Utils.CopyRecursive(instLogsDir, toDir, true);
                     }
                     catch (Exception e)
                     {
@@ -264,13 +264,13 @@ namespace BrilaLix.Installer
         {
             // The .new and .old keys are always removed; the base key survives only on a genuine,
             // undamaged upgrade.
-            RegistryUtils.DeleteKey(RegistryStrings.RegistryBaseKeyPath + ".new", sThrowError);
-            RegistryUtils.DeleteKey(RegistryStrings.RegistryBaseKeyPath + ".old", sThrowError);
+            RegistryUtils.DeleteKey(InstallerProperties.RegistryBasePath + ".new", sThrowError);
+            RegistryUtils.DeleteKey(InstallerProperties.RegistryBasePath + ".old", sThrowError);
             //If fresh install, remove static reg key actually
 
             if (!InstallerProperties.IsUpgrade)
             {
-                RegistryUtils.DeleteKey(RegistryStrings.RegistryBaseKeyPath, sThrowError);
+                RegistryUtils.DeleteKey(InstallerProperties.RegistryBasePath, sThrowError);
             }
         }
 

@@ -32,7 +32,7 @@ namespace BrilaLix.Installer
             if (oldVersion < guestImageZeroVersion) // Upgrading from version prior to 4.3xx;
             {
                 ImageList.Add("Nougat32");
-                InstallerProperties.DefaultImageName = "Nougat32";
+                InstallerProperties.DefaultVmName = "Nougat32";
             }
             else
             {// Upgrading from 4.3xx or later, use the installed images;
@@ -46,7 +46,7 @@ namespace BrilaLix.Installer
         {
             var localImageList = ConfReader.InstalledImages;
             // The first installed image becomes the default, or null when no image is installed.
-            InstallerProperties.DefaultImageName = localImageList.FirstOrDefault();
+            InstallerProperties.DefaultVmName = localImageList.FirstOrDefault();
             return localImageList;
         } // End method GetInstalledImageList;
         #endregion;

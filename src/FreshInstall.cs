@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows.Forms;
 
 using BrilaLix.Common;
-using BrilaLix.Installer.Common;
 using System;
 
 namespace BrilaLix.Installer
@@ -27,12 +26,12 @@ namespace BrilaLix.Installer
         #region Methods;
         private void InitProperties()
         {
-            ImageName = InstallerProperties.DefaultImageName;
+            ImageName = InstallerProperties.DefaultVmName;
             GuestImageStringFormat = "{0}_{1}.zip";
             GuestImageToDeploy = GetGuestImageToDeploy();
             // The default image name is written back from the chosen image, so later steps such as
             // the registry VM list see the same name.
-            InstallerProperties.DefaultImageName = GuestImageToDeploy;
+            InstallerProperties.DefaultVmName = GuestImageToDeploy;
             FullInstallerBaseDir = InstallerProperties.MainInstallerFolderPath;
         } // End method Init;
 
@@ -50,7 +49,7 @@ namespace BrilaLix.Installer
         {
             // Extracted images are moved into the Engine folder;
             Logger.Info("Deploying guest image for fresh install");
-            foreach (var imageName in InstallerProperties.ImageListToInstall)
+            foreach (var imageName in InstallerProperties.ImageList)
             {
                 string imageFolder = InstallerProperties.PDImageDir[imageName];
                 string pDImageDir = Path.Combine(InstallerProperties.PDDirNew, "Engine\\" + imageName);

@@ -65,7 +65,7 @@ namespace BrilaLix.Installer
                 var userKey = InstallerProperties.GUID;
 
                 // The VM list must be built before the RegistryManager instance is reset.
-                InstallerProperties.VMList = GetInstalledVmList();
+                InstallerProperties.VmList = GetInstalledVmList();
 
                 // The cached instance is cleared so that the values below are written through a
                 // new instance.
@@ -77,7 +77,7 @@ namespace BrilaLix.Installer
                 RegistryManager.Instance.UserDefinedDir = productDir;
                 RegistryManager.Instance.UserGuid = userKey;
                 RegistryManager.Instance.IsUpgrade = InstallerProperties.IsUpgrade;
-                RegistryManager.Instance.Version = "5.2.110.1003";
+                RegistryManager.Instance.Version = "5.22.166.1003";
                 RegistryManager.Instance.ApiToken = apiToken;
                 CreateWerRegistry();
             }
@@ -98,7 +98,7 @@ namespace BrilaLix.Installer
             if (InstallerProperties.IsUpgrade)
             {
                 const string imageName = "Nougat32";
-                var hostConfigKeyPath = Path.Combine(Strings.RegistryBaseKeyPath, "Config");
+                var hostConfigKeyPath = Path.Combine(InstallerProperties.RegistryBasePath, "Config");
 
                 // Get VM list from BrilaLix Config
 
@@ -106,7 +106,7 @@ namespace BrilaLix.Installer
             }
             else
             {
-                InstallerProperties.UpgradableVms.AddIfNotContain(InstallerProperties.DefaultImageName);
+                InstallerProperties.UpgradableVms.AddIfNotContain(InstallerProperties.DefaultVmName);
             }
             var vmList = InstallerProperties.UpgradableVms.Select(x => x).ToList();
 

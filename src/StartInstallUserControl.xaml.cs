@@ -28,11 +28,11 @@ namespace BrilaLix.Installer
 
             this.Loaded += new System.Windows.RoutedEventHandler(this.StartInstallUserControl_Loaded);
 
-            mInstallNowButton.Content = Globalization.GetLocalizedString("STRING_AGREE_AND_INSTALL");
-            mCustomInstallLabel.Text = Globalization.GetLocalizedString("STRING_CHANGE");
-            mInstallLocationLabel.Text = Globalization.GetLocalizedString("STRING_INSTALL_LOCATION");
+            mInstallNowButton.Content = LocaleStrings.GetLocalizedString("STRING_AGREE_AND_INSTALL");
+            mCustomInstallLabel.Text = LocaleStrings.GetLocalizedString("STRING_CHANGE");
+            mInstallLocationLabel.Text = LocaleStrings.GetLocalizedString("STRING_INSTALL_LOCATION");
 
-            Run mLinkRun = new Run(Globalization.GetLocalizedString("STRING_TERMS_OF_USE"));
+            Run mLinkRun = new Run(LocaleStrings.GetLocalizedString("STRING_TERMS_OF_USE"));
             // The hyperlink is built in code because the label text is localized and the link sits
             // inside it.
             Hyperlink hyperlink = new Hyperlink(mLinkRun) { NavigateUri = new Uri("http://www.emulator-vendor.example/terms-and-privacy.html") };
@@ -48,7 +48,7 @@ namespace BrilaLix.Installer
             // Clears the inlines first so the agreement text, a space and the link appear in that
             // order, once each.
             mBrilalixLicenseText.Inlines.Clear();
-            mBrilalixLicenseText.Inlines.Add(new Run(Globalization.GetLocalizedString("STRING_AGREE_LICENSE")));
+            mBrilalixLicenseText.Inlines.Add(new Run(LocaleStrings.GetLocalizedString("STRING_AGREE_LICENSE")));
             mBrilalixLicenseText.Inlines.Add(new Run(" "));
             mBrilalixLicenseText.Inlines.Add(hyperlink);
         }

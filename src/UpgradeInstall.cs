@@ -91,13 +91,13 @@ namespace BrilaLix.Installer
                         else
                         {
                             Directory.CreateDirectory(guestFilePath);
-                            CommonInstallUtils.CopyFilesRecursively(new DirectoryInfo(extractedImagePath),
-                                ((new DirectoryInfo(guestFilePath))));
+                            Utils.CopyRecursive(extractedImagePath,
+                                guestFilePath, true);
                             // A failed cleanup of the source is only logged, because the image has
                             // already been copied into place.
                             try
                             {
-                                CommonInstallUtils.DeleteDirectory(extractedImagePath);
+                                Utils.DeleteDirectory(extractedImagePath);
                             }
                             catch (Exception ex)
                             {

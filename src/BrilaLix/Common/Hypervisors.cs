@@ -1,0 +1,7 @@
+namespace BrilaLix.Common
+{
+    public enum Hypervisors
+    {
+        HYPERV
+    }
+}

@@ -1,0 +1,8 @@
+namespace BrilaLix.Common
+{
+    public enum MiFailureCodes
+    {
+        None,
+        UnsupportedGPU
+    }
+}

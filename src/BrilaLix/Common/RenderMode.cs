@@ -1,0 +1,9 @@
+namespace BrilaLix.Common
+{
+    public enum RenderMode
+    {
+        Gles = 1,
+        Dx = 2,
+        Vulkan = 3
+    }
+}

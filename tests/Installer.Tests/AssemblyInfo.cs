@@ -1,0 +1,4 @@
+using Xunit;
+
+// The installer's properties are static, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
