@@ -2,8 +2,10 @@ namespace BrilaLix.Installer
 {
     using Common;
     using System;
+    using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
+    using System.Linq;
     using System.Net;
     using System.Net.Security;
     using System.Security.Cryptography.X509Certificates;
@@ -221,6 +223,14 @@ namespace BrilaLix.Installer
             // Must run before MainWindow is created so the folder, upgrade and install-id
             // properties are set when the window reads them.
             InstallerPropertiesInit();
+            if (InstallerProperties.SameOrHigherVersionInstalled)
+            {
+                ShowVersionAlreadyInstalledPopupAndExit();
+            }
+            else if (InstallerProperties.IsUpgrade && !InstallerProperties.UpgradeFromUnificationBuild)
+            {
+                ShowUpgradeNotSupportedFromInstalledVersionPopupAndExit();
+            }
             base.OnStartup(e);
             InstallerStats.Enqueue("install_properties_inited");
             MainWindow mainWindow = new MainWindow();
@@ -282,6 +292,9 @@ namespace BrilaLix.Installer
             InstallerProperties.PDDirNew = InstallerProperties.PDDir;
             InstallerProperties.PDDirExisting = InstallerProperties.PDDir;
             InstallerProperties.PFDirExisting = InstallerProperties.PFDir;
+            InstallerProperties.GUID = Guid.NewGuid().ToString();
+            InstallerProperties.ImageList = new List<string> { InstallerProperties.DefaultVmName, InstallerProperties.VmToLaunch }
+                .Distinct().ToList();
         }
 
         private void SetInstallerPropertiesForUpgrade()
@@ -302,6 +315,8 @@ namespace BrilaLix.Installer
             InstallerProperties.PFDirOld = InstallerProperties.PFDirExisting + ".old";
 
             InstallerProperties.OldLogsDir = RegistryManager.Instance.LogDir;
+            InstallerProperties.GUID = RegistryManager.Instance.UserGuid;
+            InstallerProperties.OldGUID = InstallerProperties.GUID;
         }
 
         private string GetPFDir(string optPf)

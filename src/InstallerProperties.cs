@@ -2,6 +2,7 @@ using BrilaLix.Common;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace BrilaLix.Installer
 {
@@ -91,6 +92,19 @@ namespace BrilaLix.Installer
         /// </summary>
         public static List<string> VmList { get; set; } = null;
         public static List<string> ImageList { get; set; } = null;
+
+        /// <summary>
+        /// Image name to the folder the installer extracted that image to,
+        /// "&lt;InstallerExtractedDir&gt;\&lt;image&gt;", for every image in ImageList.
+        /// </summary>
+        public static Dictionary<string, string> PDImageDir =>
+            ImageList.ToDictionary(image => image, image => Path.Combine(InstallerExtractedDir, image));
+
+        /// <summary>
+        /// VMs whose data the registry and the upgrade carry: the default image on a fresh
+        /// install, the old install's VM list on an upgrade.
+        /// </summary>
+        public static List<string> UpgradableVms { get; } = new List<string>();
         public static bool SameOrHigherVersionInstalled { get; set; } = false;
         public static string OldVersion { get; set; } = string.Empty;
 

@@ -100,7 +100,7 @@ namespace BrilaLix.Installer
             return 0;
         }
 
-        private static void DeleteImages()
+        internal static void DeleteImages()
         {
             Logger.Info("Deleting Images");
             if (InstallerProperties.ImageList != null)
