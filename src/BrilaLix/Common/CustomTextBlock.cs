@@ -1,0 +1,6 @@
+using System.Windows.Controls;
+
+namespace BrilaLix.Common
+{
+    public class CustomTextBlock : TextBlock { }
+}
