@@ -1,6 +1,7 @@
 using BrilaLix.Common;
 using BrilaLix.Installer;
 using Microsoft.Win32;
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -77,7 +78,6 @@ namespace Installer.Tests
                 }
 
                 // What this installer brings: Pie64 extracted, Nougat32 as a downloaded zip.
-                string extracted = env.Folder("extracted");
                 string newImage = env.Folder("extracted", "Pie64");
                 File.WriteAllText(Path.Combine(newImage, "Root.vhd"), "new root");
                 File.WriteAllText(Path.Combine(newImage, "Data.vhdx"), "empty data");
@@ -87,7 +87,11 @@ namespace Installer.Tests
                 string downloads = env.Folder("downloads");
                 ZipFile.CreateFromDirectory(nougat, Path.Combine(downloads, "Nougat32_5.2.110.1003.zip"));
 
-                InstallerProperties.InstallerExtractedDir = extracted;
+                // App makes the extraction folder the current one. Mono cannot read a folder's
+                // access control, which the same-drive move asks for first, so the extraction
+                // folder is given relative here: on another "drive", the image is copied over.
+                Environment.CurrentDirectory = env.Dir;
+                InstallerProperties.InstallerExtractedDir = "extracted";
                 InstallerProperties.MainInstallerFolderPath = downloads;
                 InstallerProperties.IsUpgrade = true;
                 InstallerProperties.OldVersion = "5.21.700.1000";
@@ -107,6 +111,7 @@ namespace Installer.Tests
 
                 string newEngine = Path.Combine(oldPD + ".new", "Engine");
                 string newVm = Path.Combine(newEngine, "Pie64");
+                Assert.False(Directory.Exists(newImage));
                 Assert.Equal("oem", File.ReadAllText(Path.Combine(newEngine, "oem_Nougat32.cfg")));
                 Assert.Equal("new root", File.ReadAllText(Path.Combine(newVm, "Root.vhd")));
                 Assert.False(File.Exists(Path.Combine(newVm, "Data.vhdx")));

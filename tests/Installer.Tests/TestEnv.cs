@@ -18,6 +18,8 @@ namespace Installer.Tests
             "SOFTWARE\\Microsoft\\Windows\\Windows Error Reporting\\LocalDumps\\HD-MultiInstanceManager.exe"
         };
 
+        private readonly string mCurrentDirectory = Environment.CurrentDirectory;
+
         public TestEnv()
         {
             Dir = Path.Combine(Path.GetTempPath(), "installer-test-" + Guid.NewGuid().ToString("N"));
@@ -39,6 +41,7 @@ namespace Installer.Tests
 
         public void Dispose()
         {
+            Environment.CurrentDirectory = mCurrentDirectory;
             Clean();
             Directory.Delete(Dir, true);
         }
