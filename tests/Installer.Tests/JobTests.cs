@@ -69,12 +69,16 @@ namespace Installer.Tests
                 File.WriteAllText(Path.Combine(oldVm, "Data.vhd"), "user data");
                 File.WriteAllText(Path.Combine(oldVm, "Root.vhd"), "old root");
                 WriteBstk(Path.Combine(oldVm, "Pie64.bstk"), "{old-root}", "{old-data}", "Data.vhd", "VDI");
+                // A clone of the image, whose root disk is the default VM's.
+                string oldClone = env.Folder("PD", "Engine", "Pie64_1");
+                File.WriteAllText(Path.Combine(oldClone, "Data.vhd"), "clone data");
+                WriteBstk(Path.Combine(oldClone, "Pie64_1.bstk"), "{old-root}", "{clone-data}", "Data.vhd", "VHD", "..\\Pie64\\");
                 RegistryManager.Instance.Version = "5.21.700.1000";
                 RegistryManager.Instance.UserDefinedDir = oldPD;
                 RegistryManager.Instance.LogDir = Path.Combine(oldPD, "Logs") + "\\";
                 using (RegistryKey config = RegistryUtils.InitKey("Software\\BrilaLix_nxt\\Config"))
                 {
-                    config.SetValue("VmList", new[] { "Pie64" });
+                    config.SetValue("VmList", new[] { "Pie64", "Pie64_1" });
                 }
 
                 // What this installer brings: Pie64 extracted, Nougat32 as a downloaded zip.
@@ -126,6 +130,10 @@ namespace Installer.Tests
                 Assert.Equal("VDI", bstk.SelectSingleNode("//b:HardDisk[@location='Data.vdi']/@format", ns).Value);
                 Assert.Equal("{new-root}", bstk.SelectSingleNode("//b:AttachedDevice[@port='0']/b:Image/@uuid", ns).Value);
                 Assert.Equal("{old-data}", bstk.SelectSingleNode("//b:AttachedDevice[@port='1']/b:Image/@uuid", ns).Value);
+                bstk.Load(Path.Combine(newEngine, "Pie64_1", "Pie64_1.bstk"));
+                Assert.Equal("{new-root}", bstk.SelectSingleNode("//b:AttachedDevice[@port='0']/b:Image/@uuid", ns).Value);
+                Assert.Equal("VHD", bstk.SelectSingleNode("//b:HardDisk[@location='Data.vhd']/@format", ns).Value);
+                Assert.Equal("clone data", File.ReadAllText(Path.Combine(newEngine, "Pie64_1", "Data.vhd")));
                 Assert.Equal("<old/>", File.ReadAllText(Path.Combine(newEngine, "Manager", "BstkGlobal.xml")));
                 Assert.Equal("photo", File.ReadAllText(Path.Combine(newEngine, "UserData", "SharedFolder", "photo.png")));
                 Assert.Equal("old log", File.ReadAllText(Path.Combine(oldPD + ".new", "Logs", "Player.log")));
@@ -144,6 +152,7 @@ namespace Installer.Tests
                 InstallerProperties.PDDir = InstallerProperties.PDDirNew = env.Folder("PD", "Engine");
                 InstallerProperties.ImageList = new List<string> { "Pie64" };
                 RegistryManager.Instance.Version = "5.22.166.1003";
+                Environment.SetEnvironmentVariable("SC_SERVICES_DIR", env.Folder("services"));
                 Assert.Equal(0, RunCommand.RunCmd("sc.exe", "create BrilaLixDrv_nxt type= kernel").ExitCode);
 
                 Assert.Equal(0, Rollback.RollbackFresh());
@@ -180,17 +189,18 @@ namespace Installer.Tests
             }
         }
 
-        private static void WriteBstk(string path, string rootUuid, string dataUuid, string dataFile, string dataFormat)
+        private static void WriteBstk(string path, string rootUuid, string dataUuid, string dataFile, string dataFormat,
+            string rootFolder = "")
         {
             File.WriteAllText(path, string.Format(
                 "<VirtualBox xmlns=\"{0}\"><Machine name=\"Pie64\"><MediaRegistry><HardDisks>" +
-                "<HardDisk uuid=\"{1}\" location=\"Root.vhd\" format=\"VHD\"/>" +
+                "<HardDisk uuid=\"{1}\" location=\"{5}Root.vhd\" format=\"VHD\"/>" +
                 "<HardDisk uuid=\"{2}\" location=\"{3}\" format=\"{4}\"/>" +
                 "</HardDisks></MediaRegistry><StorageControllers><StorageController name=\"SATA\">" +
                 "<AttachedDevice port=\"0\"><Image uuid=\"{1}\"/></AttachedDevice>" +
                 "<AttachedDevice port=\"1\"><Image uuid=\"{2}\"/></AttachedDevice>" +
                 "</StorageController></StorageControllers></Machine></VirtualBox>",
-                Ns, rootUuid, dataUuid, dataFile, dataFormat));
+                Ns, rootUuid, dataUuid, dataFile, dataFormat, rootFolder));
         }
     }
 }
