@@ -47,7 +47,7 @@ namespace BrilaLix.Common
                 int i = line.IndexOf('=');
                 if (i > 0)
                 {
-                    sStrings[line.Substring(0, i)] = line.Substring(i + 1).Replace("\\n", "\n");
+                    sStrings[line.Substring(0, i)] = line.Substring(i + 1);
                 }
             }
         }
