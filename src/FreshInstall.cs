@@ -61,9 +61,18 @@ namespace BrilaLix.Installer
                     if (Directory.Exists(imageFolder))
                     {
                         Logger.Info("Moving {0} to {1}", imageFolder, pDImageDir);
-                        // Directory.Move fails if the target already exists or lies on another
-                        // volume; the catch turns that into -1.
-                        Directory.Move(imageFolder, pDImageDir);
+                        Directory.CreateDirectory(Path.GetDirectoryName(pDImageDir));
+                        // Directory.Move works only within one volume, so an image on another
+                        // drive is copied and then deleted; a failure is turned into -1 below.
+                        if (IOUtils.IsInSameDrive(imageFolder, pDImageDir))
+                        {
+                            Directory.Move(imageFolder, pDImageDir);
+                        }
+                        else
+                        {
+                            Utils.CopyRecursive(imageFolder, pDImageDir, true);
+                            Utils.DeleteDirectory(imageFolder, false);
+                        }
                     }
                 }
                 catch (Exception e)

@@ -33,8 +33,6 @@ namespace Installer.Tests
                 InstallerProperties.PDDir = InstallerProperties.PDDirNew = env.Folder("PD");
                 InstallerProperties.GUID = "guid-1";
                 InstallerProperties.UpgradableVms.Clear();
-                // The ProgramData payload that MainWindow copies in ships the Engine folder.
-                env.Folder("PD", "Engine");
 
                 Assert.Equal(0, new FreshInstall().DeployGuestImage());
                 Assert.Equal(0, RegistryCreator.CreateBrilaLixRegistry());
