@@ -4,9 +4,11 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 
 namespace BrilaLix.Installer
 {
@@ -69,6 +71,9 @@ namespace BrilaLix.Installer
         {
             if (InstallerProperties.InSilentMode)
             {
+                // The hidden window still owns the checks' and the cleaner's dialogs, and WPF
+                // takes an owner only once its handle exists.
+                new WindowInteropHelper(this).EnsureHandle();
                 BeginInstall();
             }
             else
@@ -100,7 +105,7 @@ namespace BrilaLix.Installer
 
         private void ShowChooseFolder()
         {
-            mChooseInstallFolder.mBrilalixDataLocation.Text = InstallerProperties.PDDir;
+            mChooseInstallFolder.mBrilalixDataLocation.Text = Path.GetDirectoryName(InstallerProperties.PDDir);
             ShowScreen(mChooseInstallFolder);
         }
 
@@ -130,12 +135,12 @@ namespace BrilaLix.Installer
         }
 
         /// <summary>
-        /// The chosen folder becomes the data folder; like -pd it must be free of disallowed
-        /// characters.
+        /// The data folder, under its current name, goes into the chosen folder, as with -pd; like
+        /// -pd it must be free of disallowed characters.
         /// </summary>
         private void InstallInChosenFolder()
         {
-            string pd = mChooseInstallFolder.mBrilalixDataLocation.Text.Trim().TrimEnd('\\');
+            string pd = Path.Combine(mChooseInstallFolder.mBrilalixDataLocation.Text.Trim(), Path.GetFileName(InstallerProperties.PDDir));
             if (!Path.IsPathRooted(pd) || pd.IndexOfAny(IOUtils.DisallowedCharsInDirs) != -1)
             {
                 mChooseInstallFolder.mSpaceAvailable.Content = L("STRING_FOLDER_NOT_ALLOWED");
@@ -181,8 +186,13 @@ namespace BrilaLix.Installer
             }
             SetProgress(10);
             // The cleaner may find the old install corrupt and turn the upgrade into a fresh
-            // install.
-            Cleaner.CleanRemnants(this);
+            // install, which takes the images that App takes for a fresh install.
+            if (Cleaner.CleanRemnants(this) && mUpgradeInstall != null)
+            {
+                InstallerProperties.DefaultVmName = App.sOpt.defaultImageName;
+                InstallerProperties.ImageList = new List<string> { InstallerProperties.DefaultVmName, InstallerProperties.VmToLaunch }
+                    .Distinct().ToList();
+            }
             code = InstallerProperties.IsUpgrade
                 ? RunSteps(CopyPayload, mUpgradeInstall.DeployGuestImages, RegistryCreator.CreateBrilaLixRegistry,
                     () => new ImageBasedUpgradeManager().HandleEngineDataUpgrade(), CreateConf, SwapFolders)
