@@ -252,9 +252,10 @@ namespace BrilaLix.Installer
             {
                 InstallerProperties.MainInstallerFilePath = sOpt.parentpath;
             }
-            // Path.GetDirectoryName returns null for a null path, so a missing parentpath leaves
-            // this folder null.
-            InstallerProperties.MainInstallerFolderPath = Path.GetDirectoryName(sOpt.parentpath);
+            // Without a parentpath (a double-click) the image zips and the BSX setup are looked for
+            // beside the installer itself.
+            InstallerProperties.MainInstallerFolderPath = string.IsNullOrEmpty(sOpt.parentpath)
+                ? InstallerProperties.InstallerExtractedDir : Path.GetDirectoryName(sOpt.parentpath);
             InstallerProperties.InSilentMode = sOpt.s;
             InstallerProperties.CampaignMD5 = sOpt.md5;
             // StartedFromMicroInstaller is set by GetPDDir when a pddir is given, so this must run
@@ -521,8 +522,7 @@ namespace BrilaLix.Installer
                 CustomMessageWindow customMessageWindow = new CustomMessageWindow();
                 customMessageWindow.TitleTextBlock.Text = LocaleStrings.GetLocalizedString("STRING_UPGRADE_NOT_SUPPORTED");
                 customMessageWindow.BodyTextBlock.Text = LocaleStrings.GetLocalizedString("STRING_UNINSTALL_CURRENT_AND_REINSTALL");
-                // The button text is the key itself, not passed through GetLocalizedString.
-                customMessageWindow.AddButton(ButtonColors.Blue, "STRING_EXIT", UpgradeNotSupportedHandler);
+                customMessageWindow.AddButton(ButtonColors.Blue, LocaleStrings.GetLocalizedString("STRING_EXIT"), UpgradeNotSupportedHandler);
                 customMessageWindow.CloseButtonHandle(UpgradeNotSupportedHandler);
                 customMessageWindow.ShowDialog();
             }

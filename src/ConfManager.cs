@@ -428,8 +428,8 @@ namespace BrilaLix.Installer
 
             int ram = -1;
             int cpus = -1;
-            int.TryParse(App.sOpt.ram, out ram);
-            int.TryParse(App.sOpt.cpu, out cpus);
+            if (!int.TryParse(App.sOpt.ram, out ram)) ram = -1;
+            if (!int.TryParse(App.sOpt.cpu, out cpus)) cpus = -1;
             string vmName = InstallerProperties.VmToLaunch;
             int recommended_ram = Utils.GetAndroidVMMemory(true, vmName);
             int recommended_cpu = 2;
