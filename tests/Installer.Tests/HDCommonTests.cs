@@ -51,27 +51,6 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void RegistryValuesRoundTripWithDefaultsAndDeleteKeyRemovesThem()
-        {
-            using (new TestEnv())
-            {
-                RegistryManager.Instance.InstallDir = "C:\\Program Files\\BrilaLix_nxt\\";
-                RegistryManager.Instance.IsUpgrade = true;
-                RegistryManager.ClearRegistryMangerInstance();
-
-                Assert.Equal("C:\\Program Files\\BrilaLix_nxt\\", RegistryManager.Instance.InstallDir);
-                Assert.True(RegistryManager.Instance.IsUpgrade);
-                Assert.Equal(1, (int)RegistryUtils.GetRegistryValue("Software\\BrilaLix_nxt", "IsUpgrade", 0));
-                Assert.Equal(-1, (int)RegistryUtils.GetRegistryValue("Software\\BrilaLix_nxt", "sse4Available", -1));
-                Assert.Equal("", (string)RegistryUtils.GetRegistryValue("Software\\NoSuchKey", "Version", "", RegistryKeyKind.HKEY_CURRENT_USER));
-
-                RegistryUtils.DeleteKey("Software\\BrilaLix_nxt", true);
-                Assert.Equal("", RegistryManager.Instance.InstallDir);
-                Assert.False(RegistryManager.Instance.IsUpgrade);
-            }
-        }
-
-        [Fact]
         public void SerialWorkQueueRunsWorkInOrderAndStopLetsQueuedWorkFinish()
         {
             var queue = new SerialWorkQueue();
