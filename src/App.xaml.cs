@@ -174,20 +174,7 @@ namespace BrilaLix.Installer
                 customMessageWindow.BodyTextBlock.Text = LocaleStrings.GetLocalizedString("STRING_INCOMOPATIBLE_ERROR_BODY");
                 customMessageWindow.AddButton(ButtonColors.Blue, LocaleStrings.GetLocalizedString("STRING_DOWNLOAD_COMPATIBLE_VERSION"), (s, ev) =>
                 {
-                    string url = string.Format("{0}/bs3/{1}?article={2}&oem={3}&locale={4}&image_name={5}",
-                            InstallerProperties.CloudHost, "help_articles",
-                            "download_compatible_installer_version", "nxt",
-                            string.IsNullOrEmpty(Customizations.Instance.HelpArticleLocale)
-                               ? Globalization.FindClosestMatchingLocale(System.Threading.Thread.CurrentThread.CurrentCulture.Name)
-                               : Customizations.Instance.HelpArticleLocale, Strings.ImageName);
-                    try
-                    {
-                        Process.Start(url);
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Error("Not able to launch the url {0}. Ignoring Ex: {1}", url, ex.Message);
-                    }
+                    InstallerUtils.LaunchHelpArticle("download_compatible_installer_version");
                     // Environment.Exit inside ExitApplication ends the process, so the dialog
                     // never returns after this button.
                     ExitApplication((int)CustomErrorCode.OS_AND_INSTALLER_ARCHITECTURE_INCOMPATIBLE);
