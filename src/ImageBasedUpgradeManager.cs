@@ -135,11 +135,12 @@ namespace BrilaLix.Installer
                 string destScriptsPath = Path.Combine(destUserDataPath, @"InputMapper\UserFiles");
                 Utils.CopyRecursive(sourceScriptsPath, destScriptsPath, true);
                 // Scripts saved under the old launcher package name are renamed to the new
-                // launcher's name so they still apply after the upgrade.
+                // launcher's name so they still apply after the upgrade; a script already saved
+                // under the new name is kept.
                 string legacyScript = Path.Combine(destScriptsPath, "com.brilalix.launcher.cfg");
-                if (File.Exists(legacyScript))
+                string newScript = Path.Combine(destScriptsPath, "com.uncube.launcher3.cfg");
+                if (File.Exists(legacyScript) && !File.Exists(newScript))
                 {
-                    string newScript = Path.Combine(destScriptsPath, "com.uncube.launcher3.cfg");
                     File.Move(legacyScript, newScript);
                 }
 
@@ -323,7 +324,7 @@ namespace BrilaLix.Installer
                 }
                 // Removed from the list so the generic loop below does not link it a second time
                 // under its .vhd name.
-                filesToCopy.Remove(Path.Combine(srcVmPath, "Data.vhd"));
+                filesToCopy.RemoveAll(file => file.Equals(Path.Combine(srcVmPath, "Data.vhd"), StringComparison.InvariantCultureIgnoreCase));
 
                 if (isDefaultVm && File.Exists(Path.Combine(srcVmPath, "Data_orig.vhd")))
                 {
@@ -332,7 +333,7 @@ namespace BrilaLix.Installer
                     {
                         throw new Exception("Failed to create hard link for " + Path.Combine(srcVmPath, "Data_orig.vhd"));
                     }
-                    filesToCopy.Remove(Path.Combine(srcVmPath, "Data_orig.vhd"));
+                    filesToCopy.RemoveAll(file => file.Equals(Path.Combine(srcVmPath, "Data_orig.vhd"), StringComparison.InvariantCultureIgnoreCase));
                 }
             }
             else if (filesToCopy.Contains(Path.Combine(srcVmPath, "Data.vhd"),

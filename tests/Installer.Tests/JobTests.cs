@@ -64,6 +64,11 @@ namespace Installer.Tests
                 File.WriteAllText(Path.Combine(env.Folder("PD", "Logs"), "Player.log"), "old log");
                 File.WriteAllText(Path.Combine(env.Folder("PD", "Engine", "UserData", "SharedFolder"), "photo.png"), "photo");
                 File.WriteAllText(Path.Combine(env.Folder("PD", "Engine", "UserData", "InputMapper"), "game.cfg"), "keys");
+                // Scripts under both launcher names, and the metadata restored after them.
+                string userFiles = env.Folder("PD", "Engine", "UserData", "InputMapper", "UserFiles");
+                File.WriteAllText(Path.Combine(userFiles, "com.brilalix.launcher.cfg"), "legacy");
+                File.WriteAllText(Path.Combine(userFiles, "com.uncube.launcher3.cfg"), "current");
+                File.WriteAllText(Path.Combine(oldPD, "Engine", "UserData", "MimMetaData.json"), "{}");
                 File.WriteAllText(Path.Combine(oldVm, "Data.vhd"), "user data");
                 File.WriteAllText(Path.Combine(oldVm, "Root.vhd"), "old root");
                 WriteBstk(Path.Combine(oldVm, "Pie64.bstk"), "{old-root}", "{old-data}", "Data.vhd", "VDI");
@@ -134,6 +139,8 @@ namespace Installer.Tests
                 Assert.Equal("clone data", File.ReadAllText(Path.Combine(newEngine, "Pie64_1", "Data.vhd")));
                 Assert.Equal("<old/>", File.ReadAllText(Path.Combine(newEngine, "Manager", "BstkGlobal.xml")));
                 Assert.Equal("photo", File.ReadAllText(Path.Combine(newEngine, "UserData", "SharedFolder", "photo.png")));
+                Assert.Equal("current", File.ReadAllText(Path.Combine(newEngine, "UserData", "InputMapper", "UserFiles", "com.uncube.launcher3.cfg")));
+                Assert.Equal("{}", File.ReadAllText(Path.Combine(newEngine, "UserData", "MimMetaData.json")));
                 Assert.Equal("old log", File.ReadAllText(Path.Combine(oldPD + ".new", "Logs", "Player.log")));
 
                 File.Delete(Path.Combine(oldPD, "Engine", "Manager", "BstkGlobal.xml"));
