@@ -101,7 +101,7 @@ namespace BrilaLix.Installer
 			int num = DataUpgradeHandler.RestoreOldAndroidData();
 			if (0 != num)
 			{
-				return -46;
+				return num;
 			}
 			DataUpgradeHandler.RestoreOldUserData();
 			DataUpgradeHandler.RestoreOldLogs();
@@ -318,15 +318,15 @@ namespace BrilaLix.Installer
 		{
 			string[] files = Directory.GetFiles(oldUserFilesDir);
 			bool flag = DataUpgradeHandler.CheckIfConfigConversionRequired();
-			try
+			string[] array = files;
+			foreach (string text in array)
 			{
-				string[] array = files;
-				foreach (string text in array)
+				try
 				{
 					FileInfo fileInfo = new FileInfo(text);
 					string path = Path.Combine(newUserFilesDir, fileInfo.Name);
 					// Every file is parsed even when it is only converted. One unparsable file
-					// throws, ends the loop for the rest, and is only logged below.
+					// is logged and flagged below, and the loop goes on with the rest.
 					JObject jObject = JObject.Parse(File.ReadAllText(fileInfo.FullName));
 					if (flag)
 					{
@@ -366,12 +366,13 @@ namespace BrilaLix.Installer
 						File.Copy(text, path, true);
 					}
 				}
+				catch (Exception ex)
+				{
+					InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_RESTORE_GADGET_DATA;
+					Logger.Error("Error in upgrading UserFiles" + ex.ToString());
+				}
 			}
-			catch (Exception ex)
-			{
-				Logger.Info("Error in upgrading UserFiles" + ex.ToString());
-			}
-			// The merge step runs even when the loop above failed, and blocks until the process
+			// The merge step runs even when a file above failed, and blocks until the process
 			// exits.
 			Process process = new Process();
 			process.StartInfo.FileName = Path.Combine(InstallerProperties.PFDirNew, "Brilalix.exe");
@@ -386,6 +387,7 @@ namespace BrilaLix.Installer
 			process.StartInfo.Arguments = arguments;
 			process.Start();
 			process.WaitForExit();
+			process.Dispose();
 		}
 
 		private static bool CheckIfConfigConversionRequired()
@@ -440,12 +442,12 @@ namespace BrilaLix.Installer
 			{
 				Logger.Info("Copying BstkGlobal.xml file from {0} to {1}", text2, text);
 				VirtualBox vBoxManagerSerializedObject = DataUpgradeHandler.GetVBoxManagerSerializedObject(text);
-				// Entries are renamed by index: 0 becomes "Android", 1 becomes "Android_1", and so
-				// on. The registry order must match the instance folder numbering. Paths are built
-				// under PDDir\Engine.
+				// Entries are renamed by index to the restored instance folders: 0 becomes
+				// "Nougat32", 1 becomes "Nougat32_1", and so on. The registry order must match the
+				// instance folder numbering. Paths are built under PDDir\Engine.
 				for (int i = 0; i < vBoxManagerSerializedObject.Global.MachineRegistry.MachineEntry.Count; i++)
 				{
-					string text3 = "Android";
+					string text3 = "Nougat32";
 					if (i != 0)
 					{
 						text3 = $"{text3}_{i}";
@@ -645,13 +647,14 @@ namespace BrilaLix.Installer
 				Logger.Error("Failed to save file in unicode encoding... Err : " + ex.ToString());
 			}
 			Utils.ReplaceOldVirtualBoxNamespaceWithNew(filePath);
-			FileStream fileStream = File.OpenRead(filePath);
-			XmlSerializer xmlSerializer = new XmlSerializer(typeof(VirtualBox));
-			// Unlike GetVirtualBoxSerialisedObejct, a deserialization error is not caught here and
-			// reaches the caller.
-			VirtualBox result = (VirtualBox)xmlSerializer.Deserialize(fileStream);
-			fileStream.Close();
-			return result;
+			using (FileStream fileStream = File.OpenRead(filePath))
+			{
+				XmlSerializer xmlSerializer = new XmlSerializer(typeof(VirtualBox));
+				// Unlike GetVirtualBoxSerialisedObejct, a deserialization error is not caught here
+				// and reaches the caller; the file is closed either way.
+				VirtualBox result = (VirtualBox)xmlSerializer.Deserialize(fileStream);
+				return result;
+			}
 		}
 
 		public static void WriteStreamToFile(string newAndroidBstkFile, VirtualBox vBoxConfigNew)
