@@ -233,9 +233,7 @@ namespace BrilaLix.Installer
         {
             InstallerProperties.PFDir = GetPFDir(sOpt.pf);
             InstallerProperties.PDDir = GetPDDir(sOpt);
-            // InSilentMode is read here before it is assigned from sOpt.s a few lines below, so
-            // this test sees the value it held before this method.
-            if (InstallerProperties.InSilentMode || !string.IsNullOrEmpty(sOpt.pddir))
+            if (sOpt.s || !string.IsNullOrEmpty(sOpt.pddir))
             {
                 InstallerProperties.MainInstallerFilePath = sOpt.parentpath;
             }

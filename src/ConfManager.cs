@@ -305,7 +305,7 @@ namespace BrilaLix.Installer
                         Logger.Warning("Conf file does not exist at {0}", tempConfPath);
                     }
                     Logger.Info("Reading {0}", Path.GetFileName(tempConfPath));
-                    string[] lineArray = File.ReadAllLines(tempConfPath);
+                    string[] lineArray = File.Exists(tempConfPath) ? File.ReadAllLines(tempConfPath) : new string[0];
                     foreach (string s in lineArray)
                     {
                         if (s.Contains("bst.shortcut."))

@@ -79,6 +79,13 @@ namespace BrilaLix.Installer
             {
                 Logger.Error("Unable to register {0}. Ex: {1}", imageName, ex);
             }
+            finally
+            {
+                if (newMachine != null)
+                {
+                    Marshal.ReleaseComObject(newMachine);
+                }
+            }
             return false;
         }
     }

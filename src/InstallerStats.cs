@@ -162,10 +162,9 @@ namespace BrilaLix.Installer
             Dictionary<string, string> data = GetCommonData(installEvent);
             data.Add("failure_reason", errorCode);
 
-            // The same fields are also put in the query string. Values are not URL-encoded, so an
-            // '&' or '=' in a value splits that pair.
+            // The same fields are also put in the query string, each value URL-encoded.
             string url = string.Format(CultureInfo.CurrentCulture, InstallerStatsUrl + "?{0}",
-                string.Join("&", data.Select(kvp => string.Format(CultureInfo.CurrentCulture, "{0}={1}", kvp.Key, kvp.Value)).ToArray()));
+                string.Join("&", data.Select(kvp => string.Format(CultureInfo.CurrentCulture, "{0}={1}", kvp.Key, Uri.EscapeDataString(kvp.Value ?? string.Empty))).ToArray()));
 
             try
             {

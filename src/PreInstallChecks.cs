@@ -139,8 +139,8 @@ namespace BrilaLix.Installer
                 int currentMajorVersion = (int)rk.GetValue("CurrentMajorVersionNumber", 0);
                 int currentMinorVersion = (int)rk.GetValue("CurrentMinorVersionNumber", 0);
                 string currentBuildNo = (string)rk.GetValue("CurrentBuildNumber", "0");
+                string currentVersion = (string)rk.GetValue("CurrentVersion", "0");
                 rk.Close();
-                string currentVersion = (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion").GetValue("CurrentVersion", "0");
                 if (currentMajorVersion != 0)
                     currentVersion = currentMajorVersion.ToString() + "." + currentMinorVersion.ToString() + currentBuildNo;
                 Logger.Info("OS Info: Name: {0}, Service Pack: {1}, Arch: {2}, Ver: {3}", csName, servicePack, arch, currentVersion);
@@ -213,8 +213,8 @@ namespace BrilaLix.Installer
                     imageName = "Tiramisu";
                 }
                 // The dialog must be built on the UI thread; Invoke blocks this check until the
-                // dialog closes.
-                sInstance.Dispatcher.Invoke(new Action(() =>
+                // dialog closes. Without a window, the application's dispatcher is used.
+                (sInstance?.Dispatcher ?? Application.Current.Dispatcher).Invoke(new Action(() =>
                 {
                     CustomMessageWindow cmw = new CustomMessageWindow();
                     cmw.ContentMaxWidth = 400;
@@ -228,7 +228,7 @@ namespace BrilaLix.Installer
                     {
                         InstallerUtils.LaunchHelpArticle("update_graphics_card_drivers");
                         SetInstallerPropertiesForGL(-1);
-                        sInstance.ExitApplication((int)MiErrorCodes.HWGPUNotSupported);
+                        App.ExitApplication((int)MiErrorCodes.HWGPUNotSupported);
                     },
                         null, false, null, true);
 
@@ -244,14 +244,14 @@ namespace BrilaLix.Installer
                             Logger.Error("Not able to launch the url {0}. Ignoring Ex: {1}", url, ex.Message);
                         }
                         SetInstallerPropertiesForGL(-1);
-                        sInstance.ExitApplication((int)MiErrorCodes.HWGPUNotSupported);
+                        App.ExitApplication((int)MiErrorCodes.HWGPUNotSupported);
                     },
                         null, false, null, true);
 
                     cmw.CloseButtonHandle((s, ev) =>
                     {
                         SetInstallerPropertiesForGL(-1);
-                        sInstance.ExitApplication((int)MiErrorCodes.HWGPUNotSupported);
+                        App.ExitApplication((int)MiErrorCodes.HWGPUNotSupported);
                     });
 
                     cmw.Owner = sInstance;

@@ -25,7 +25,7 @@ namespace BrilaLix.Installer
         {
             const string keyPath = "SOFTWARE\\Microsoft\\Windows\\Windows Error Reporting\\LocalDumps";
 
-            RegistryUtils.InitKey(keyPath);
+            RegistryUtils.InitKey(keyPath).Close();
             var dumpDir = Path.Combine(InstallerProperties.PDDir, "Dumps");
 
             using (var prk = RegistryUtils.InitKey(keyPath + "\\HD-Player.exe"))
