@@ -26,16 +26,16 @@ namespace BrilaLix.Installer
                 this.mInstallNowButton.Style = materialDesignButtonStyle;
             }
 
-            this.Loaded += new System.Windows.RoutedEventHandler(this.StartInstallUserControl_Loaded);
+            this.Loaded += new RoutedEventHandler(this.StartInstall_Loaded);
 
             mInstallNowButton.Content = LocaleStrings.GetLocalizedString("STRING_AGREE_AND_INSTALL");
             mCustomInstallLabel.Text = LocaleStrings.GetLocalizedString("STRING_CHANGE");
             mInstallLocationLabel.Text = LocaleStrings.GetLocalizedString("STRING_INSTALL_LOCATION");
 
-            Run mLinkRun = new Run(LocaleStrings.GetLocalizedString("STRING_TERMS_OF_USE"));
+            Run linkRun = new Run(LocaleStrings.GetLocalizedString("STRING_TERMS_OF_USE"));
             // The hyperlink is built in code because the label text is localized and the link sits
             // inside it.
-            Hyperlink hyperlink = new Hyperlink(mLinkRun) { NavigateUri = new Uri("http://www.emulator-vendor.example/terms-and-privacy.html") };
+            Hyperlink hyperlink = new Hyperlink(linkRun) { NavigateUri = new Uri("http://www.emulator-vendor.example/terms-and-privacy.html") };
             // A Hyperlink in a TextBlock outside a navigation host does not open its NavigateUri
             // by itself; this handler starts it in the default browser.
             hyperlink.RequestNavigate += delegate(object sender, RequestNavigateEventArgs e)
@@ -53,7 +53,7 @@ namespace BrilaLix.Installer
             mBrilalixLicenseText.Inlines.Add(hyperlink);
         }
 
-        private void StartInstallUserControl_Loaded(object sender, RoutedEventArgs e)
+        private void StartInstall_Loaded(object sender, RoutedEventArgs e)
         {
         }
     }
