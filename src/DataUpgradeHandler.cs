@@ -37,15 +37,15 @@ namespace BrilaLix.Installer
 			{
 				// Promo and Helper are restored in separate try blocks, so a failure in one does
 				// not stop the other.
-				string text = Path.Combine(InstallerProperties.PDDirNew, "Client");
+				string newClientDir = Path.Combine(InstallerProperties.PDDirNew, "Client");
 				if (!string.IsNullOrEmpty(srcDir) && Directory.Exists(srcDir))
 				{
-					string text2 = Path.Combine(srcDir, "Promo");
-					string text3 = Path.Combine(text, "Promo");
-					if (!CommonInstallUtils.CreateHardLinkForDirectory(text2, text3))
+					string srcPromoDir = Path.Combine(srcDir, "Promo");
+					string destPromoDir = Path.Combine(newClientDir, "Promo");
+					if (!CommonInstallUtils.CreateHardLinkForDirectory(srcPromoDir, destPromoDir))
 					{
 						InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_CREATE_HARDLINK;
-						Logger.Warning("Could not create hardlink for {0}", text2);
+						Logger.Warning("Could not create hardlink for {0}", srcPromoDir);
 					}
 				}
 			}
@@ -56,25 +56,25 @@ namespace BrilaLix.Installer
 			}
 			try
 			{
-				string text4 = Path.Combine(InstallerProperties.PDDirNew, "Client");
+				string newClientDir = Path.Combine(InstallerProperties.PDDirNew, "Client");
 				if (!string.IsNullOrEmpty(srcDir) && Directory.Exists(srcDir))
 				{
-					string text5 = Path.Combine(srcDir, "Helper");
-					string text6 = Path.Combine(text4, "Helper");
-					if (Directory.Exists(text5))
+					string srcHelperDir = Path.Combine(srcDir, "Helper");
+					string destHelperDir = Path.Combine(newClientDir, "Helper");
+					if (Directory.Exists(srcHelperDir))
 					{
-						if (!CommonInstallUtils.CreateHardLinkForDirectory(text5, text6))
+						if (!CommonInstallUtils.CreateHardLinkForDirectory(srcHelperDir, destHelperDir))
 						{
 							InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_CREATE_HARDLINK;
-							Logger.Warning("Could not create hardlink for {0}", text5);
+							Logger.Warning("Could not create hardlink for {0}", srcHelperDir);
 						}
 					}
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_RESTORE_HELPER_DATA;
-				Logger.Warning("Exception in restoring helper data. Ex: " + ex2.ToString());
+				Logger.Warning("Exception in restoring helper data. Ex: " + ex.ToString());
 			}
 			Logger.Info("HandleClientDataUpgrade end");
 			// This always returns 0; failures show up only as InstallerStats flags and log lines.
@@ -98,10 +98,10 @@ namespace BrilaLix.Installer
 			}
 			// User data and logs are restored only after the Android data succeeds; on failure
 			// both are skipped.
-			int num = DataUpgradeHandler.RestoreOldAndroidData();
-			if (0 != num)
+			int ret = DataUpgradeHandler.RestoreOldAndroidData();
+			if (0 != ret)
 			{
-				return num;
+				return ret;
 			}
 			DataUpgradeHandler.RestoreOldUserData();
 			DataUpgradeHandler.RestoreOldLogs();
@@ -122,20 +122,20 @@ namespace BrilaLix.Installer
 				string sourceDir = Path.Combine(srcUserDataPath, "SharedFolder");
 				string destDir = Path.Combine(destUserDataPath, "SharedFolder");
 				Utils.CopyRecursive(sourceDir, destDir, true);
-				string text = Path.Combine(srcUserDataPath, "InputMapper");
-				string text2 = Path.Combine(destUserDataPath, "InputMapper");
+				string srcInputMapperDir = Path.Combine(srcUserDataPath, "InputMapper");
+				string destInputMapperDir = Path.Combine(destUserDataPath, "InputMapper");
 				// If the InputMapper folder is missing, this throws, skips the remaining steps and
 				// only sets the failure flag.
-				string[] files = Directory.GetFiles(text);
-				foreach (string text3 in files)
+				string[] files = Directory.GetFiles(srcInputMapperDir);
+				foreach (string file in files)
 				{
 					try
 					{
-						if (Path.GetExtension(text3) == ".cfg")
+						if (Path.GetExtension(file) == ".cfg")
 						{
 							// Overwrite is off, so a .cfg already in the new install is kept. A
 							// failure on one file is ignored and the loop moves on.
-							File.Copy(text3, Path.Combine(text2, Path.GetFileName(text3)), false);
+							File.Copy(file, Path.Combine(destInputMapperDir, Path.GetFileName(file)), false);
 						}
 					}
 					catch
@@ -146,15 +146,15 @@ namespace BrilaLix.Installer
 				// kept.
 				if (InstallerProperties.KeepOldKeyMappings)
 				{
-					string sourceDir2 = Path.Combine(srcUserDataPath, "InputMapper\\UserFiles");
-					string destDir2 = Path.Combine(destUserDataPath, "InputMapper\\UserFiles");
-					Utils.CopyRecursive(sourceDir2, destDir2, true);
+					string srcUserFilesDir = Path.Combine(srcUserDataPath, "InputMapper\\UserFiles");
+					string destUserFilesDir = Path.Combine(destUserDataPath, "InputMapper\\UserFiles");
+					Utils.CopyRecursive(srcUserFilesDir, destUserFilesDir, true);
 				}
-				string path = Path.Combine(srcUserDataPath, "InputMapper\\UserScripts");
-				if (Directory.Exists(path))
+				string srcUserScriptsDir = Path.Combine(srcUserDataPath, "InputMapper\\UserScripts");
+				if (Directory.Exists(srcUserScriptsDir))
 				{
-					string destDir3 = Path.Combine(destUserDataPath, "InputMapper\\UserScripts");
-					Utils.CopyRecursive(path, destDir3, true);
+					string destUserScriptsDir = Path.Combine(destUserDataPath, "InputMapper\\UserScripts");
+					Utils.CopyRecursive(srcUserScriptsDir, destUserScriptsDir, true);
 				}
 			}
 			catch (Exception ex)
@@ -167,9 +167,9 @@ namespace BrilaLix.Installer
 		private static void RestoreOldLogs()
 		{
 			string oldLogsDir = InstallerProperties.OldLogsDir;
-			string text = Path.Combine(InstallerProperties.PDDirNew, "Logs");
+			string newLogsDir = Path.Combine(InstallerProperties.PDDirNew, "Logs");
 			string version = CommonInstallUtils.GetVersion(InstallerProperties.RegistryBasePath);
-			CommonInstallUtils.RestoreOldLogs(oldLogsDir, text, version);
+			CommonInstallUtils.RestoreOldLogs(oldLogsDir, newLogsDir, version);
 		}
 
 		public static void HandleCefCacheDataUpgrade()
@@ -219,18 +219,16 @@ namespace BrilaLix.Installer
 				{
 					return -41;
 				}
-				string[] directories = Directory.GetDirectories(DataUpgradeHandler.sOldDataDir);
-				string[] array = directories;
-				foreach (string text in array)
+				foreach (string oldVmDir in Directory.GetDirectories(DataUpgradeHandler.sOldDataDir))
 				{
-					Logger.Info("Path in engine folder list :{0}", text);
-					DirectoryInfo directoryInfo = new DirectoryInfo(text);
-					string text2 = directoryInfo.Name;
-					if (!text2.StartsWith("Android"))
+					Logger.Info("Path in engine folder list :{0}", oldVmDir);
+					DirectoryInfo directoryInfo = new DirectoryInfo(oldVmDir);
+					string oldVmName = directoryInfo.Name;
+					if (!oldVmName.StartsWith("Android"))
 					{
 						continue;
 					}
-					string text3 = Path.Combine(DataUpgradeHandler.sOldDataDir, text2);
+					string srcVmDir = Path.Combine(DataUpgradeHandler.sOldDataDir, oldVmName);
 					// The prebundled VDI uid is always read from the base "Android" instance's
 					// bstk, not from the current instance. So every instance has that same uid
 					// removed.
@@ -238,12 +236,12 @@ namespace BrilaLix.Installer
 					string prebundledVdiUid = CommonInstallUtils.GetPrebundledVdiUid(bstkFile);
 					// The new instance folder comes from substitution: "Android" becomes
 					// "Nougat32" and "Android_2" becomes "Nougat32_2".
-					string prebundledVdiUid2 = text2.Replace("Android", "Nougat32");
-					string text4 = Path.Combine(DataUpgradeHandler.sNewDataDir, prebundledVdiUid2);
-					DataUpgradeHandler.RestoreAndroidInstances(text3, text4, text2, prebundledVdiUid2, prebundledVdiUid);
+					string newVmName = oldVmName.Replace("Android", "Nougat32");
+					string destVmDir = Path.Combine(DataUpgradeHandler.sNewDataDir, newVmName);
+					DataUpgradeHandler.RestoreAndroidInstances(srcVmDir, destVmDir, oldVmName, newVmName, prebundledVdiUid);
 				}
-				string path = Path.Combine(DataUpgradeHandler.sNewDataDir, "Nougat32");
-				string filePath = Path.Combine(path, "Android.bstk.in");
+				string newBaseVmDir = Path.Combine(DataUpgradeHandler.sNewDataDir, "Nougat32");
+				string filePath = Path.Combine(newBaseVmDir, "Android.bstk.in");
 				// The namespace fix is applied to the new base instance's Android.bstk.in
 				// template.
 				Utils.ReplaceOldVirtualBoxNamespaceWithNew(filePath);
@@ -271,8 +269,7 @@ namespace BrilaLix.Installer
 			{
 				string sourceDir = Path.Combine(srcUserDataPath, "Gadget");
 				string destGadgetDataDir = Path.Combine(destUserDataPath, "Gadget");
-				bool flag = DataUpgradeHandler.RestoreGadgetDirFiles(sourceDir, destGadgetDataDir);
-				if (!flag)
+				if (!DataUpgradeHandler.RestoreGadgetDirFiles(sourceDir, destGadgetDataDir))
 				{
 					InstallerStats.InstallerComment |= InstallerComments.FAILED_TO_RESTORE_APP_JSON;
 					Logger.Warning("RestoreAppsJsonFiles returns false");
@@ -290,21 +287,21 @@ namespace BrilaLix.Installer
 			try
 			{
 				string[] files = Directory.GetFiles(RegistryStrings.MacroRecordingsFolderPath);
-				foreach (string text in files)
+				foreach (string file in files)
 				{
-					MacroRecording macroRecording = JsonConvert.DeserializeObject<MacroRecording>(File.ReadAllText(text), Utils.GetSerializerSettings());
+					MacroRecording macroRecording = JsonConvert.DeserializeObject<MacroRecording>(File.ReadAllText(file), Utils.GetSerializerSettings());
 					// The Name is compared with the file name ignoring case and surrounding
 					// spaces. If they differ, the file name becomes the Name.
-					if (macroRecording != null && macroRecording.Name != null && !macroRecording.Name.Trim().ToLower().Equals(Path.GetFileNameWithoutExtension(text).Trim()
+					if (macroRecording != null && macroRecording.Name != null && !macroRecording.Name.Trim().ToLower().Equals(Path.GetFileNameWithoutExtension(file).Trim()
 						.ToLower()))
 					{
-						macroRecording.Name = Path.GetFileNameWithoutExtension(text);
+						macroRecording.Name = Path.GetFileNameWithoutExtension(file);
 						JsonSerializerSettings jsonSerializerSettings = Utils.GetSerializerSettings();
 						jsonSerializerSettings.Formatting = Formatting.Indented;
 						string value = JsonConvert.SerializeObject(macroRecording, jsonSerializerSettings);
-						// GetFiles returns rooted paths, so Path.Combine returns text itself and
+						// GetFiles returns rooted paths, so Path.Combine returns file itself and
 						// the same file is overwritten.
-						File.WriteAllText(Path.Combine(RegistryStrings.MacroRecordingsFolderPath, text), value);
+						File.WriteAllText(Path.Combine(RegistryStrings.MacroRecordingsFolderPath, file), value);
 					}
 				}
 			}
@@ -316,54 +313,46 @@ namespace BrilaLix.Installer
 
 		private static void HandlingForUserCfgfiles(string oldUserFilesDir, string newUserFilesDir)
 		{
-			string[] files = Directory.GetFiles(oldUserFilesDir);
-			bool flag = DataUpgradeHandler.CheckIfConfigConversionRequired();
-			string[] array = files;
-			foreach (string text in array)
+			bool isConversionRequired = DataUpgradeHandler.CheckIfConfigConversionRequired();
+			foreach (string file in Directory.GetFiles(oldUserFilesDir))
 			{
 				try
 				{
-					FileInfo fileInfo = new FileInfo(text);
-					string path = Path.Combine(newUserFilesDir, fileInfo.Name);
+					FileInfo fileInfo = new FileInfo(file);
+					string destPath = Path.Combine(newUserFilesDir, fileInfo.Name);
 					// Every file is parsed even when it is only converted. One unparsable file
 					// is logged and flagged below, and the loop goes on with the rest.
 					JObject jObject = JObject.Parse(File.ReadAllText(fileInfo.FullName));
-					if (flag)
+					if (isConversionRequired)
 					{
 						// Installs older than the version threshold are converted straight to
 						// version "17". If the conversion fails, the raw file is copied instead.
-						if (!ConfigConverter.Convert(text, Path.Combine(newUserFilesDir, fileInfo.Name), "17", false, true))
+						if (!ConfigConverter.Convert(file, Path.Combine(newUserFilesDir, fileInfo.Name), "17", false, true))
 						{
 							Logger.Warning("Could not convert file {0}. Copy file to destination folder", fileInfo.Name);
-							File.Copy(text, path, true);
+							File.Copy(file, destPath, true);
 						}
 						continue;
 					}
 					int? configVersion = ConfigConverter.GetConfigVersion(jObject);
-					int num = 16;
 					// Rewriting happens only when the version is known, below 16, and an images
 					// array is present. Anything else, including a file with no version, is copied
 					// unchanged.
-					if (configVersion.GetValueOrDefault() < num && configVersion.HasValue && Utils.CheckIfImagesArrayPresentInCfg(jObject))
+					if (configVersion.GetValueOrDefault() < 16 && configVersion.HasValue && Utils.CheckIfImagesArrayPresentInCfg(jObject))
 					{
-						JObject jObject2 = jObject;
-						foreach (JToken item in jObject["ControlSchemes"])
+						foreach (JObject controlScheme in jObject["ControlSchemes"])
 						{
-							JObject jObject3 = (JObject)item;
-							jObject3["Images"] = ConfigConverter.ConvertImagesArrayForPV16(jObject3);
+							controlScheme["Images"] = ConfigConverter.ConvertImagesArrayForPV16(controlScheme);
 						}
 						// The comment keeps the previous parser version, for example "Generated
 						// automatically from ver 14".
-						jObject2["MetaData"]["Comment"] = string.Format(CultureInfo.InvariantCulture, "Generated automatically from ver {0}", (int)jObject2["MetaData"]["ParserVersion"]);
-						jObject2["MetaData"]["ParserVersion"] = 16;
-						if (jObject2 != null)
-						{
-							File.WriteAllText(path, jObject2.ToString());
-						}
+						jObject["MetaData"]["Comment"] = string.Format(CultureInfo.InvariantCulture, "Generated automatically from ver {0}", (int)jObject["MetaData"]["ParserVersion"]);
+						jObject["MetaData"]["ParserVersion"] = 16;
+						File.WriteAllText(destPath, jObject.ToString());
 					}
 					else
 					{
-						File.Copy(text, path, true);
+						File.Copy(file, destPath, true);
 					}
 				}
 				catch (Exception ex)
@@ -380,7 +369,7 @@ namespace BrilaLix.Installer
 			// A trailing backslash is doubled so it cannot escape the closing quote: "C:\PD\" is
 			// passed as "C:\PD\\".
 			string arguments = "--mergeCfg --newPDPath \"" + newPDPath + (newPDPath.EndsWith("\\") ? "\\" : string.Empty) + "\"";
-			if (flag)
+			if (isConversionRequired)
 			{
 				arguments += " --isUpgradeFromImap13";
 			}
@@ -392,11 +381,11 @@ namespace BrilaLix.Installer
 
 		private static bool CheckIfConfigConversionRequired()
 		{
-			Version other = new Version("4.140.00.0000");
-			Version version = new Version(InstallerProperties.OldVersion);
+			Version thresholdVersion = new Version("4.140.00.0000");
+			Version oldVersion = new Version(InstallerProperties.OldVersion);
 			// The Version constructor throws if OldVersion cannot be parsed. The comparison is
 			// numeric, so "4.140.00.0000" means 4.140.0.0.
-			return version < other;
+			return oldVersion < thresholdVersion;
 		}
 
 		private static bool RestoreGadgetDirFiles(string sourceDir, string destGadgetDataDir)
@@ -430,60 +419,60 @@ namespace BrilaLix.Installer
 		private static bool CopyVBoxManagerFile(string backupDataDir, string dataDir)
 		{
 			Logger.Info("In CopyVBoxManagerFile");
-			string text = Path.Combine(dataDir, "Manager\\BstkGlobal.xml");
-			string text2 = Path.Combine(backupDataDir, "Manager\\BstkGlobal.xml");
+			string newManagerFile = Path.Combine(dataDir, "Manager\\BstkGlobal.xml");
+			string oldManagerFile = Path.Combine(backupDataDir, "Manager\\BstkGlobal.xml");
 			// Without the old BstkGlobal.xml, nothing is restored and the caller gets -41.
-			if (!File.Exists(text2))
+			if (!File.Exists(oldManagerFile))
 			{
 				return false;
 			}
-			File.Copy(text2, text, true);
+			File.Copy(oldManagerFile, newManagerFile, true);
 			if (InstallerProperties.IsSpecialHandlingForDataDir)
 			{
-				Logger.Info("Copying BstkGlobal.xml file from {0} to {1}", text2, text);
-				VirtualBox vBoxManagerSerializedObject = DataUpgradeHandler.GetVBoxManagerSerializedObject(text);
+				Logger.Info("Copying BstkGlobal.xml file from {0} to {1}", oldManagerFile, newManagerFile);
+				VirtualBox managerConfig = DataUpgradeHandler.GetVBoxManagerSerializedObject(newManagerFile);
 				// Entries are renamed by index to the restored instance folders: 0 becomes
 				// "Nougat32", 1 becomes "Nougat32_1", and so on. The registry order must match the
 				// instance folder numbering. Paths are built under PDDir\Engine.
-				for (int i = 0; i < vBoxManagerSerializedObject.Global.MachineRegistry.MachineEntry.Count; i++)
+				for (int i = 0; i < managerConfig.Global.MachineRegistry.MachineEntry.Count; i++)
 				{
-					string text3 = "Nougat32";
+					string vmName = "Nougat32";
 					if (i != 0)
 					{
-						text3 = $"{text3}_{i}";
+						vmName = $"{vmName}_{i}";
 					}
-					MachineEntry machineEntry = vBoxManagerSerializedObject.Global.MachineRegistry.MachineEntry[i];
+					MachineEntry machineEntry = managerConfig.Global.MachineRegistry.MachineEntry[i];
 					string engineDir = Path.Combine(InstallerProperties.PDDir, "Engine");
-					machineEntry.Src = Path.Combine(engineDir, $"{text3}\\{text3}.bstk");
+					machineEntry.Src = Path.Combine(engineDir, $"{vmName}\\{vmName}.bstk");
 				}
-				DataUpgradeHandler.WriteToVMManagerFile(text, vBoxManagerSerializedObject);
+				DataUpgradeHandler.WriteToVMManagerFile(newManagerFile, managerConfig);
 				return true;
 			}
 			// Outside the special data-dir case, the only change is the textual rename to
 			// "Nougat32".
-			DataUpgradeHandler.FixPathInVmFiles(text);
+			DataUpgradeHandler.FixPathInVmFiles(newManagerFile);
 			return true;
 		}
 
 		private static void CopyDataAndSdCard(string backupDataDir, string newDataDir, string vm)
 		{
-			string path = Path.Combine(newDataDir, vm);
-			string path2 = Path.Combine(backupDataDir, vm);
-			string[] files = Directory.GetFiles(path2);
-			foreach (string text in files)
+			string destVmDir = Path.Combine(newDataDir, vm);
+			string srcVmDir = Path.Combine(backupDataDir, vm);
+			string[] files = Directory.GetFiles(srcVmDir);
+			foreach (string file in files)
 			{
-				string fileName = Path.GetFileName(text);
+				string fileName = Path.GetFileName(file);
 				if (!(fileName == "SDCard.vdi") && !(fileName == "Data.vdi"))
 				{
 					continue;
 				}
-				if (File.Exists(Path.Combine(path, fileName)))
+				if (File.Exists(Path.Combine(destVmDir, fileName)))
 				{
-					File.Delete(Path.Combine(path, fileName));
+					File.Delete(Path.Combine(destVmDir, fileName));
 				}
-				if (!CommonInstallUtils.CreateHardLinkForFile(text, Path.Combine(path, Path.GetFileName(text))))
+				if (!CommonInstallUtils.CreateHardLinkForFile(file, Path.Combine(destVmDir, Path.GetFileName(file))))
 				{
-					throw new Exception("Failed to create hard link for " + text);
+					throw new Exception("Failed to create hard link for " + file);
 				}
 			}
 		}
@@ -498,9 +487,9 @@ namespace BrilaLix.Installer
 				Directory.CreateDirectory(destPath);
 			}
 			string[] files = Directory.GetFiles(srcPath);
-			foreach (string text in files)
+			foreach (string file in files)
 			{
-				string fileName = Path.GetFileName(text);
+				string fileName = Path.GetFileName(file);
 				if (fileName == string.Format(DataUpgradeHandler.sAndroidBstkFileName, oldVmName))
 				{
 					DataUpgradeHandler.HandleAndroidBSTKFile(srcPath, destPath, fileName, oldVmName, prebundledVdiUid);
@@ -515,22 +504,22 @@ namespace BrilaLix.Installer
 				}
 				// These images and templates are left out, so the new install's own copies are
 				// used. Only the user's remaining disks and files are linked across.
-				if (fileName == "fastboot.vdi" || fileName == "Root.vdi" || fileName == "Prebundled.vdi" || fileName == "Android.bstk-prev" || fileName == "Android.bstk.in" || fileName.Contains("Root_", System.StringComparison.InvariantCultureIgnoreCase))
+				if (fileName == "fastboot.vdi" || fileName == "Root.vdi" || fileName == "Prebundled.vdi" || fileName == "Android.bstk-prev" || fileName == "Android.bstk.in" || fileName.Contains("Root_", StringComparison.InvariantCultureIgnoreCase))
 				{
 					continue;
 				}
-				string text2 = Path.Combine(destPath, fileName);
+				string destFile = Path.Combine(destPath, fileName);
 				// An existing file at the destination is removed first so the link can take its
 				// name.
-				if (File.Exists(text2))
+				if (File.Exists(destFile))
 				{
-					File.Delete(text2);
+					File.Delete(destFile);
 				}
-				if (!CommonInstallUtils.CreateHardLinkForFile(text, Path.Combine(destPath, Path.GetFileName(text))))
+				if (!CommonInstallUtils.CreateHardLinkForFile(file, Path.Combine(destPath, Path.GetFileName(file))))
 				{
 					// Throwing here aborts the whole Android restore. RestoreOldAndroidData then
 					// returns -14 when the disk is full and -46 otherwise.
-					throw new Exception("Failed to create hard link for " + text);
+					throw new Exception("Failed to create hard link for " + file);
 				}
 			}
 		}
@@ -538,15 +527,15 @@ namespace BrilaLix.Installer
 		private static void HandleAndroidBSTKFile(string srcFolder, string destFolder, string fileName, string oldVmName, string prebundledVdiUid)
 		{
 			string sourceFileName = Path.Combine(srcFolder, fileName);
-			string text = fileName.Replace("Android", "Nougat32");
-			string oldVmName2 = oldVmName.Replace("Android", "Nougat32");
-			string destFileName = Path.Combine(destFolder, text);
+			string newFileName = fileName.Replace("Android", "Nougat32");
+			string newVmName = oldVmName.Replace("Android", "Nougat32");
+			string destFileName = Path.Combine(destFolder, newFileName);
 			try
 			{
 				File.Copy(sourceFileName, destFileName, true);
 				Utils.ReplaceOldVirtualBoxNamespaceWithNew(destFileName);
 				VBoxConfigFileHandler vBoxConfigFileHandler = new VBoxConfigFileHandler(sourceFileName, destFileName, oldVmName);
-				vBoxConfigFileHandler.FixVmName(oldVmName2);
+				vBoxConfigFileHandler.FixVmName(newVmName);
 				vBoxConfigFileHandler.ModifyPathInAndroidBstkForNewInstallDir(DataUpgradeHandler.sPlusDeviceDLLPath, InstallerProperties.PDDir);
 				vBoxConfigFileHandler.FixRootVdiEntry();
 				if (!string.IsNullOrEmpty(prebundledVdiUid))
@@ -567,13 +556,13 @@ namespace BrilaLix.Installer
 
 		private static void FixPathInVmFiles(string filePath)
 		{
-			string text = File.ReadAllText(filePath);
+			string content = File.ReadAllText(filePath);
 			// This is a plain text replace of every "Android" in the file, covering VM names,
 			// folder names and paths. For example "Engine\Android_1\Android_1.bstk" becomes
 			// "Engine\Nougat32_1\Nougat32_1.bstk". It runs after the structured fixes, so it also
 			// rewrites whatever they wrote.
-			text = text.Replace("Android", "Nougat32");
-			File.WriteAllText(filePath, text);
+			content = content.Replace("Android", "Nougat32");
+			File.WriteAllText(filePath, content);
 		}
 
 		private static void RemoveAllFiles(string path)
@@ -583,9 +572,9 @@ namespace BrilaLix.Installer
 				return;
 			}
 			string[] files = Directory.GetFiles(path);
-			foreach (string path2 in files)
+			foreach (string file in files)
 			{
-				File.Delete(path2);
+				File.Delete(file);
 			}
 			// Directory.Delete without recursion needs the folder to be empty, so only folders
 			// with no subfolders can be removed.
@@ -594,16 +583,16 @@ namespace BrilaLix.Installer
 
 		private static void SaveFileInUnicode(string filePath)
 		{
-			string s = File.ReadAllText(filePath);
+			string content = File.ReadAllText(filePath);
 			using (StreamWriter streamWriter = new StreamWriter(filePath, false, Encoding.Unicode))
 			{
-				streamWriter.Write(s);
+				streamWriter.Write(content);
 				streamWriter.Flush();
 				streamWriter.Close();
 			}
 		}
 
-		public static VirtualBox GetVirtualBoxSerialisedObejct(string filePath)
+		public static VirtualBox GetVirtualBoxSerializedObject(string filePath)
 		{
 			try
 			{
@@ -624,9 +613,9 @@ namespace BrilaLix.Installer
 				XmlSerializer xmlSerializer = new XmlSerializer(typeof(VirtualBox));
 				result = (VirtualBox)xmlSerializer.Deserialize(fileStream);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Logger.Error("An error occured while deserializing: " + ex2.Message);
+				Logger.Error("An error occured while deserializing: " + ex.Message);
 			}
 			finally
 			{
@@ -650,7 +639,7 @@ namespace BrilaLix.Installer
 			using (FileStream fileStream = File.OpenRead(filePath))
 			{
 				XmlSerializer xmlSerializer = new XmlSerializer(typeof(VirtualBox));
-				// Unlike GetVirtualBoxSerialisedObejct, a deserialization error is not caught here
+				// Unlike GetVirtualBoxSerializedObject, a deserialization error is not caught here
 				// and reaches the caller; the file is closed either way.
 				VirtualBox result = (VirtualBox)xmlSerializer.Deserialize(fileStream);
 				return result;
