@@ -17,19 +17,19 @@ namespace BrilaLix.Installer
         {
 
             InitializeComponent();
-            Loaded += AcceptInstallUserControl_Loaded;
-            Run r1 = new Run(LocaleStrings.GetLocalizedString("STRING_TERMS_OF_USE"));
-            Hyperlink h1 = new Hyperlink(r1) { NavigateUri = new Uri("http://www.example/terms-and-privacy.html") };
-            h1.RequestNavigate += (sender, e) => Process.Start(e.Uri.ToString());
-            BrilaLixUIBinding.BindColor(h1, Hyperlink.ForegroundProperty, "InstallerWindowMouseOverTextForeground");
+            Loaded += AcceptLicense_Loaded;
+            Run linkRun = new Run(LocaleStrings.GetLocalizedString("STRING_TERMS_OF_USE"));
+            Hyperlink hyperlink = new Hyperlink(linkRun) { NavigateUri = new Uri("http://www.example/terms-and-privacy.html") };
+            hyperlink.RequestNavigate += (sender, e) => Process.Start(e.Uri.ToString());
+            BrilaLixUIBinding.BindColor(hyperlink, Hyperlink.ForegroundProperty, "InstallerWindowMouseOverTextForeground");
 
             mAgreeLabel.Inlines.Clear();
             mAgreeLabel.Inlines.Add(new Run(LocaleStrings.GetLocalizedString("STRING_AGREE_LICENSE")));
             mAgreeLabel.Inlines.Add(new Run(" "));
-            mAgreeLabel.Inlines.Add(h1);
+            mAgreeLabel.Inlines.Add(hyperlink);
         }
 
-        void AcceptInstallUserControl_Loaded(object sender, RoutedEventArgs e)
+        void AcceptLicense_Loaded(object sender, RoutedEventArgs e)
         {
         }
     }

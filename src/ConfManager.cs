@@ -7,7 +7,6 @@ using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BrilaLix.Installer;
 
 namespace BrilaLix.Installer
 {
@@ -29,8 +28,8 @@ namespace BrilaLix.Installer
             {
                 string locale = LocaleStrings.Locale;
                 string countryCode, simCountryCode, carrierCode, simMCC, simMNC;
-                bool f;
-                string dns1, dns2, abiData, cPUSocket;
+                bool isFromCloud;
+                string dns1, dns2, abiData, cpuSocket;
                 bool isSsse3Enabled;
                 Utils.GetCodesAndCountryInfo(
                     out countryCode,
@@ -38,11 +37,11 @@ namespace BrilaLix.Installer
                     out carrierCode,
                     out simMCC,
                     out simMNC,
-                    out f,
+                    out isFromCloud,
                     out dns1,
                     out dns2,
                     out abiData,
-                    out cPUSocket,
+                    out cpuSocket,
                     locale,
                     "",
                     "",
@@ -121,7 +120,7 @@ namespace BrilaLix.Installer
                     Conf.ConfSetString("bst.instance." + InstallerProperties.VmToLaunch + ".device_profile_code", string.IsNullOrEmpty(App.sOpt.deviceProfile) ? simCountryCode : App.sOpt.deviceProfile);
 		    Conf.ConfSetString("bst.instance." + InstallerProperties.VmToLaunch + ".graphics_engine", string.IsNullOrEmpty(App.sOpt.graphicEngine) ? (InstallerProperties.GLMode == (int)GraphicsMode.OpenGL ? "pga" : "aga") : App.sOpt.graphicEngine);
                     Conf.ConfSetString("bst.instance." + InstallerProperties.VmToLaunch + ".graphics_renderer", string.IsNullOrEmpty(App.sOpt.graphicRenderer) ? (InstallerProperties.GLRenderMode == (int)RenderMode.Vulkan ? "vlcn" : InstallerProperties.GLRenderMode == (int)RenderMode.Gles ? "gl" : "dx") : App.sOpt.graphicRenderer);
-                    Conf.ConfSetString("bst.instance." + InstallerProperties.VmToLaunch + ".libc_mem_allocator", cPUSocket);
+                    Conf.ConfSetString("bst.instance." + InstallerProperties.VmToLaunch + ".libc_mem_allocator", cpuSocket);
                     Conf.ConfSetString("bst.instance." + InstallerProperties.VmToLaunch + ".android_id", GenerateAndroidId());
                     if (string.IsNullOrEmpty(Conf.ConfGetString("bst.instance." + InstallerProperties.VmToLaunch + ".libc_mem_allocator")))
                     {
@@ -189,8 +188,8 @@ namespace BrilaLix.Installer
                                 Conf.ConfSetString("bst.instance." + instance + ".astc_decoding_mode", "software");
                         }
                     }
-                    Version version5222700 = new Version("5.22.70");
-                    if (prevVersion < version5222700)
+                    Version version52270 = new Version("5.22.70");
+                    if (prevVersion < version52270)
                     {
                         Logger.Info("Setting graphics_renderer in upgrade case");
                         foreach (string instance in InstallerProperties.VmList)
@@ -249,8 +248,8 @@ namespace BrilaLix.Installer
                             Conf.ConfSetBool("bst.instance." + instance + ".enable_notifications", Customizations.Instance.EnableDesktopNotifications);
                         }
                     }
-                    Version version5216000 = new Version("5.16.0.0");
-                    if (prevVersion < version5216000)
+                    Version version5160 = new Version("5.16.0.0");
+                    if (prevVersion < version5160)
                     {
                         Conf.ConfSetI32("bst.mem_pcr_pclimit", 48);
                     }

@@ -33,7 +33,7 @@ namespace BrilaLix.Installer
             // the registry VM list see the same name.
             InstallerProperties.DefaultVmName = GuestImageToDeploy;
             FullInstallerBaseDir = InstallerProperties.MainInstallerFolderPath;
-        } // End method Init;
+        } // End method InitProperties;
 
         private string GetGuestImageToDeploy()
         {
@@ -52,7 +52,7 @@ namespace BrilaLix.Installer
             foreach (var imageName in InstallerProperties.ImageList)
             {
                 string imageFolder = InstallerProperties.PDImageDir[imageName];
-                string pDImageDir = Path.Combine(InstallerProperties.PDDirNew, "Engine\\" + imageName);
+                string engineImageDir = Path.Combine(InstallerProperties.PDDirNew, "Engine\\" + imageName);
                 Logger.Info("Guest image path: {0}", imageFolder);
                 try
                 {
@@ -60,17 +60,17 @@ namespace BrilaLix.Installer
                     // deployed and 0 can still be returned.
                     if (Directory.Exists(imageFolder))
                     {
-                        Logger.Info("Moving {0} to {1}", imageFolder, pDImageDir);
-                        Directory.CreateDirectory(Path.GetDirectoryName(pDImageDir));
+                        Logger.Info("Moving {0} to {1}", imageFolder, engineImageDir);
+                        Directory.CreateDirectory(Path.GetDirectoryName(engineImageDir));
                         // Directory.Move works only within one volume, so an image on another
                         // drive is copied and then deleted; a failure is turned into -1 below.
-                        if (IOUtils.IsInSameDrive(imageFolder, pDImageDir))
+                        if (IOUtils.IsInSameDrive(imageFolder, engineImageDir))
                         {
-                            Directory.Move(imageFolder, pDImageDir);
+                            Directory.Move(imageFolder, engineImageDir);
                         }
                         else
                         {
-                            Utils.CopyRecursive(imageFolder, pDImageDir, true);
+                            Utils.CopyRecursive(imageFolder, engineImageDir, true);
                             Utils.DeleteDirectory(imageFolder, false);
                         }
                     }
@@ -81,7 +81,7 @@ namespace BrilaLix.Installer
                     // Both source and target are checked for open handles, since a lock on either
                     // side can make the move fail.
                     CommonInstallUtils.CheckForActiveHandles(InstallerProperties.InstallerExtractedDir, imageFolder);
-                    CommonInstallUtils.CheckForActiveHandles(InstallerProperties.InstallerExtractedDir, pDImageDir);
+                    CommonInstallUtils.CheckForActiveHandles(InstallerProperties.InstallerExtractedDir, engineImageDir);
                     return -1;
                 }
 

@@ -49,9 +49,9 @@ namespace BrilaLix.Installer
 
             // One "oem_<image>.cfg" per known image is added, keeping per-image OEM configs from
             // the old install out of the new folders.
-            IEnumerable<ImageTraits> sImageTraitsList = ImageTraits.GetAll();
+            IEnumerable<ImageTraits> imageTraitsList = ImageTraits.GetAll();
 
-            foreach (ImageTraits imageTrait in sImageTraitsList)
+            foreach (ImageTraits imageTrait in imageTraitsList)
             {
                 mRestrictedFilesList.Add(String.Format("oem_{0}.cfg", imageTrait.Image));
             }

@@ -21,23 +21,23 @@ namespace BrilaLix.Installer
         /// Sets up Windows Error Reporting local dumps for the player and the multi-instance
         /// manager, keeping one dump each under Dumps in the product folder.
         /// </summary>
-        private static void CreateWerRegistry() // CreateWerRegistry
+        private static void CreateWerRegistry()
         {
             const string keyPath = "SOFTWARE\\Microsoft\\Windows\\Windows Error Reporting\\LocalDumps";
 
             RegistryUtils.InitKey(keyPath).Close();
             var dumpDir = Path.Combine(InstallerProperties.PDDir, "Dumps");
 
-            using (var prk = RegistryUtils.InitKey(keyPath + "\\HD-Player.exe"))
+            using (var playerKey = RegistryUtils.InitKey(keyPath + "\\HD-Player.exe"))
             {
-                prk.SetValue("DumpFolder", Path.Combine(dumpDir, "HD-Player"));
-                prk.SetValue("DumpCount", 1);
+                playerKey.SetValue("DumpFolder", Path.Combine(dumpDir, "HD-Player"));
+                playerKey.SetValue("DumpCount", 1);
             }
 
-            using (var mim = RegistryUtils.InitKey(keyPath + "\\HD-MultiInstanceManager.exe"))
+            using (var managerKey = RegistryUtils.InitKey(keyPath + "\\HD-MultiInstanceManager.exe"))
             {
-                mim.SetValue("DumpFolder", Path.Combine(dumpDir, "HD-MultiInstanceManager"));
-                mim.SetValue("DumpCount", 1);
+                managerKey.SetValue("DumpFolder", Path.Combine(dumpDir, "HD-MultiInstanceManager"));
+                managerKey.SetValue("DumpCount", 1);
             }
 
             using (var key = RegistryUtils.InitKey(@"SOFTWARE\Microsoft\Windows\Windows Error Reporting\RuntimeExceptionHelperModules"))
@@ -53,7 +53,7 @@ namespace BrilaLix.Installer
         /// Returns 0 on success or -1 on any exception; registry values set before the failure are
         /// left in place.
         /// </summary>
-        public static int CreateBrilaLixRegistry() // CreateBrilaLixRegistry;
+        public static int CreateBrilaLixRegistry()
         {
             Logger.Info("Creating BrilaLix registry");
             try
@@ -69,7 +69,7 @@ namespace BrilaLix.Installer
 
                 // The cached instance is cleared so that the values below are written through a
                 // new instance.
-                RegistryManager.ClearRegistryMangerInstance();
+                RegistryManager.ClearRegistryManagerInstance();
                 // The directory values end in a backslash; UserDefinedDir is stored without one.
                 RegistryManager.Instance.LogDir = logDir + "\\";
                 RegistryManager.Instance.DataDir = dataDir + "\\";
@@ -108,7 +108,7 @@ namespace BrilaLix.Installer
             {
                 InstallerProperties.UpgradableVms.AddIfNotContain(InstallerProperties.DefaultVmName);
             }
-            var vmList = InstallerProperties.UpgradableVms.Select(x => x).ToList();
+            var vmList = InstallerProperties.UpgradableVms.ToList();
 
             return vmList;
         } // End GetInstalledVmList;

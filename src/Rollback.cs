@@ -105,13 +105,13 @@ namespace BrilaLix.Installer
             Logger.Info("Deleting Images");
             if (InstallerProperties.ImageList != null)
             {
-                foreach (string s in InstallerProperties.ImageList)
+                foreach (string image in InstallerProperties.ImageList)
                 {
                     try
                     {
                         // A missing file is skipped; any exception for one image is swallowed so
                         // the rest are still tried.
-                        string path = MicroInstallerSharedUtils.GetGuestZipPath(s, InstallerProperties.PDDir);
+                        string path = MicroInstallerSharedUtils.GetGuestZipPath(image, InstallerProperties.PDDir);
                         if (File.Exists(path))
                             File.Delete(path);
                     }
@@ -125,13 +125,13 @@ namespace BrilaLix.Installer
         public static void DeleteAllFolders()
         {
             // Only the new data and program folders are removed; the existing ones are left alone.
-            List<string> listOfFilesbeingUsed = new List<string>
+            List<string> foldersToDelete = new List<string>
             {
                 InstallerProperties.PDDirNew,
                 InstallerProperties.PFDirNew
             };
 
-            Utils.DeleteDirectory(listOfFilesbeingUsed, false);
+            Utils.DeleteDirectory(foldersToDelete, false);
         }
 
         /// <summary>

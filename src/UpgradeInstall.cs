@@ -33,7 +33,7 @@ namespace BrilaLix.Installer
             GuestImageStringFormat = "{0}_{1}.zip";
             FullInstallerBaseDir = InstallerProperties.MainInstallerFolderPath;
             UpdateGuestImageListToUpgrade();
-        } // End method Init;
+        } // End method InitProperties;
 
         private void UpdateGuestImageListToUpgrade()
         {
@@ -66,8 +66,8 @@ namespace BrilaLix.Installer
                 if(! Directory.Exists(extractedImagePath))
                     extractedImagePath = Path.Combine(Strings.BrilaLixSetupFolder, foldername);
 
-                var pDImageDir = Path.Combine(InstallerProperties.PDDirNew, "Engine");
-                var guestFilePath = Path.Combine(pDImageDir, imageName);
+                var engineDir = Path.Combine(InstallerProperties.PDDirNew, "Engine");
+                var guestFilePath = Path.Combine(engineDir, imageName);
 
                 Logger.Info("Unzipping " + outputImageZipPath + " into " + guestFilePath);
 
@@ -75,12 +75,12 @@ namespace BrilaLix.Installer
                 {// Directory is already extracted;
                     try
                     {
-                        if (!Directory.Exists(pDImageDir))
-                            Directory.CreateDirectory(pDImageDir);
+                        if (!Directory.Exists(engineDir))
+                            Directory.CreateDirectory(engineDir);
 
                         // Directory.Move works only within one volume, so a source on another
                         // drive is copied and then deleted.
-                        if (string.Equals(Path.GetPathRoot(pDImageDir), Path.GetPathRoot
+                        if (string.Equals(Path.GetPathRoot(engineDir), Path.GetPathRoot
                                           (extractedImagePath), StringComparison.InvariantCultureIgnoreCase))
                         {
                             // The access-control read throws early if the source cannot be read,
@@ -154,7 +154,7 @@ namespace BrilaLix.Installer
                 }
             }
             return 0;
-        } // End MethodDeployGuestImages;  
+        } // End method DeployGuestImages;
         #endregion;
     } // End Public Class UpgradeInstall;
 }
