@@ -129,10 +129,7 @@ namespace BrilaLix.Installer
 
         /// <summary>
         /// Checks if the installer architecture is compatible with it's separate C# dlls.
-        /// If
-
-
-        /// the OS bitness and installer architecture (x86 or x64 folder inside Assets/Win10_x86_inst_files)
+        /// If the OS bitness and installer architecture (x86 or x64 folder inside Assets/Win10_x86_inst_files)
         /// are both 32 or both 64 bit, returns true.
         /// </summary>
         /// <returns></returns>
@@ -192,7 +189,7 @@ namespace BrilaLix.Installer
                 string msg = LocaleStrings.GetLocalizedString("STRING_INCOMPATIBLE_INSTALLER_STARTED");
                 // Offers the opposite build: a 64-bit installer on a mismatched OS points to x86,
                 // and otherwise to x64.
-                msg = (InstallerProperties.InstallerArchitecture == InstallerArchitectures.AMD64) ? string.Format(msg, "x86 (32-bit)") : string.Format(msg, "x64 (64-bit)");;
+                msg = (InstallerProperties.InstallerArchitecture == InstallerArchitectures.AMD64) ? string.Format(msg, "x86 (32-bit)") : string.Format(msg, "x64 (64-bit)");
 
                 // In silent mode no dialog is shown; the process exits with code 0.
                 if (!sOpt.s)
