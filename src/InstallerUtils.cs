@@ -127,7 +127,7 @@ namespace BrilaLix.Installer
         {
             try
             {
-                if (!PreInstallChecks.SpaceAvailableInInstallerExtractDict())
+                if (!PreInstallChecks.SpaceAvailableInInstallerExtractDir())
                 {
                     Rollback.DeleteImages();
                 }

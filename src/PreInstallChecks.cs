@@ -415,10 +415,10 @@ namespace BrilaLix.Installer
                 Logger.Info("Checking for physical memory");
                 // Profile.Ram is read as MB; 0 or below is treated as unknown and passes, and a
                 // parse failure passes too.
-                int RAMAvailable = int.Parse(Profile.Ram);
+                int ramAvailable = int.Parse(Profile.Ram);
 
-                Logger.Info("Available: {0} MB, Required: {1} MB", RAMAvailable, 1024);
-                if (RAMAvailable > 0 && RAMAvailable < 1024)
+                Logger.Info("Available: {0} MB, Required: {1} MB", ramAvailable, 1024);
+                if (ramAvailable > 0 && ramAvailable < 1024)
                 {
                     return false;
                 }
@@ -431,7 +431,7 @@ namespace BrilaLix.Installer
             return true;
         }
 
-        internal static bool SpaceAvailableInInstallerExtractDict()
+        internal static bool SpaceAvailableInInstallerExtractDir()
         {
             // The extract folder needs more than 500 MB free on its drive.
             int requiredSpace = 500; // 500 MB

@@ -40,7 +40,7 @@ namespace Installer.Tests
                 Assert.Equal("root", File.ReadAllText(Path.Combine(env.Dir, "PD", "Engine", "Pie64", "Root.vhd")));
                 Assert.False(Directory.Exists(Path.Combine(extracted, "Pie64")));
                 Assert.Equal(new List<string> { "Pie64" }, InstallerProperties.VmList);
-                RegistryManager.ClearRegistryMangerInstance();
+                RegistryManager.ClearRegistryManagerInstance();
                 Assert.Equal(InstallerProperties.PDDir, RegistryManager.Instance.UserDefinedDir);
                 Assert.Equal(InstallerProperties.PFDir + "\\", RegistryManager.Instance.InstallDir);
                 Assert.Equal("5.22.166.1003", RegistryManager.Instance.Version);

@@ -52,7 +52,7 @@ namespace Installer.Tests
             {
                 RegistryUtils.DeleteKey(key, false);
             }
-            RegistryManager.ClearRegistryMangerInstance();
+            RegistryManager.ClearRegistryManagerInstance();
             // Conf loads its file once per process; the next use loads it anew.
             typeof(Conf).GetField("sValues", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }

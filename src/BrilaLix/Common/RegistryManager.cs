@@ -11,7 +11,7 @@ namespace BrilaLix.Common
 
         public static RegistryManager Instance => sInstance ?? (sInstance = new RegistryManager());
 
-        public static void ClearRegistryMangerInstance()
+        public static void ClearRegistryManagerInstance()
         {
             sInstance = null;
         }
