@@ -194,7 +194,7 @@ namespace BrilaLix.Installer
 		{
 			try
 			{
-				Logger.Info("HandleOBSInUpgrade start");
+				Logger.Info("HandleBTVInUpgrade start");
 				string sourceDir = Path.Combine(InstallerProperties.PDDirExisting, "BTV");
 				string destDir = Path.Combine(InstallerProperties.PDDirNew, "BTV");
 				if (Directory.Exists(sourceDir))
